@@ -1,0 +1,33 @@
+using System.Security.Principal;
+using Microsoft.Data.Sqlite;
+using Microsoft.Win32;
+using CyreLor.Core.Certificates;
+using CyreLor.Core.Config;
+
+namespace CyreLor.Core.Servers;
+
+public enum HostSource { IIS, Plesk }
+
+public interface IWebHostManager
+{
+    HostSource Source { get; }
+    bool IsAvailable { get; }
+    List<WebSiteInfo> ListSites();
+    /// <summary>Tìm thư mục gốc vật lý của tên miền, có tính cả bí danh.</summary>
+    string? ResolveWebRoot(string domain);
+    InstallResult InstallCertificate(string domain, CertInstallRequest request);
+}
+
+public sealed class WebSiteInfo
+{
+    public string Name { get; init; } = "";
+    public HostSource Source { get; init; }
+    public string PhysicalPath { get; init; } = "";
+    public List<string> Hosts { get; init; } = new List<string>();
+    public bool HasHttps { get; init; }
+    public string CertThumbprint { get; init; } = "";
+    public DateTime? CertNotAfter { get; init; }
+    public bool Running { get; init; } = true;
+
+    public override string ToString() => $"{Name} [{Source}] {string.Join(", ", Hosts)}";
+}
