@@ -1,22 +1,9 @@
 using System.Security.Principal;
-using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using CyreLor.Core.Certificates;
 using CyreLor.Core.Config;
 
 namespace CyreLor.Core.Servers;
-
-public enum HostSource { IIS, Plesk }
-
-public interface IWebHostManager
-{
-    HostSource Source { get; }
-    bool IsAvailable { get; }
-    List<WebSiteInfo> ListSites();
-    /// <summary>Tìm thư mục gốc vật lý của tên miền, có tính cả bí danh.</summary>
-    string? ResolveWebRoot(string domain);
-    InstallResult InstallCertificate(string domain, CertInstallRequest request);
-}
 
 public sealed class WebSiteInfo
 {

@@ -2,7 +2,6 @@ using CyreLor.Core.Api;
 using CyreLor.Core.Apps;
 using CyreLor.Core.Config;
 using CyreLor.Core.Engine;
-using CyreLor.Core.Monitoring;
 using CyreLor.Core.Servers;
 
 namespace CyreLor.Core;

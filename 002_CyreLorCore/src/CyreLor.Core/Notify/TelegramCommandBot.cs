@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.Json;
 using CyreLor.Core.Config;
 using CyreLor.Core.Engine;
-using CyreLor.Core.Security;
 
 namespace CyreLor.Core.Notify;
 

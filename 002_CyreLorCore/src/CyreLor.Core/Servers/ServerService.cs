@@ -1,10 +1,3 @@
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using Microsoft.Web.Administration;
-using Microsoft.Win32;
-
 namespace CyreLor.Core.Servers;
 
 public sealed record InstallResult(bool Success, string Message, List<string> Sites);

@@ -5,11 +5,6 @@ using System.Text;
 
 namespace CyreLor.Core.Servers;
 
-/// <summary>
-/// Loại tiến trình đang giữ một cổng TCP.
-/// </summary>
-public enum PortOwnerKind { HttpSys, Apache, Nginx, Other }
-
 public sealed record PortListener(int Pid, string Address, string ProcessName, string ExePath, PortOwnerKind Kind)
 {
     public string Describe() => Kind switch
