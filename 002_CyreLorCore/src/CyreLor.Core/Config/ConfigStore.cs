@@ -233,6 +233,10 @@ public sealed class DcvSettings
     public int MaxAttempts { get; set; } = 5;
     public int RecheckIntervalMinutes { get; set; } = 30;
     public int MinRecheckMinutes { get; set; } = 5;
+    /// <summary>Địa chỉ API của Cloudflare.</summary>
+    public string CloudflareApiUrl { get; set; } = "https://api.cloudflare.com/client/v4";
+    /// <summary>Máy phân giải DNS-over-HTTPS (JSON) để đối chiếu bản ghi DCV.</summary>
+    public string DohUrl { get; set; } = "https://cloudflare-dns.com/dns-query";
     /// <summary>Thư mục gốc web khai thêm theo tên miền.</summary>
     public Dictionary<string, string> ExtraWebRoots { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }
@@ -288,6 +292,8 @@ public sealed class OtherAppsSettings
 
 public sealed class TelegramSettings
 {
+    /// <summary>Địa chỉ Bot API; {token} được thay bằng token của bot.</summary>
+    public string ApiUrl { get; set; } = "https://api.telegram.org/bot{token}/";
     public bool Enabled { get; set; }
     public string ChatId { get; set; } = "";
     public bool NotifySuccess { get; set; } = true;
