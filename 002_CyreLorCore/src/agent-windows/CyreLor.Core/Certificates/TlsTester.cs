@@ -29,6 +29,29 @@ public class TlsTestResult
 
     /// Các chứng chỉ server GỬI (leaf + các cái nó nhét sẵn vào) — để biết có trùng cert cũ.
     public List<(string Subject, string Issuer)> SentCerts { get; set; } = new();
+
+    /// <summary>Đạt: kết nối được, chuỗi tin cậy, đúng tên miền, còn hạn.</summary>
+    public bool Ok => Connected && Error is null && CertificateValid && NameMatches && DaysLeft >= 0;
+
+    /// <summary>Báo cáo nhiều dòng như trình duyệt cho thấy.</summary>
+    public string Summary()
+    {
+        var sb = new System.Text.StringBuilder();
+        sb.AppendLine($"{Host}:{Port} — {(Ok ? "ĐẠT" : "CHƯA ĐẠT")}");
+        if (!Connected || Subject is null)
+        {
+            sb.Append("Không kiểm tra được: ").Append(Error ?? "không kết nối được");
+            return sb.ToString().TrimEnd();
+        }
+        sb.AppendLine($"Chứng chỉ: {RootCaManager.Cn(Subject)} — cấp bởi {RootCaManager.Cn(Issuer ?? "")}");
+        sb.AppendLine($"Hiệu lực: {NotBefore:dd/MM/yyyy} → {NotAfter:dd/MM/yyyy} (còn {DaysLeft} ngày)");
+        sb.AppendLine($"Vân tay: {Thumbprint}");
+        sb.AppendLine($"Tên miền khớp: {(NameMatches ? "có" : "KHÔNG")} · Chuỗi tin cậy: {(CertificateValid ? "có" : "KHÔNG")}");
+        if (!string.IsNullOrEmpty(Protocol)) sb.AppendLine($"Giao thức: {Protocol} · {Cipher}");
+        if (ChainNames.Count > 0) sb.AppendLine("Chuỗi: " + string.Join(" → ", ChainNames) + (string.IsNullOrEmpty(RootName) ? "" : $" (gốc {RootName})"));
+        foreach (var p in Problems.Distinct()) sb.AppendLine("• " + p);
+        return sb.ToString().TrimEnd();
+    }
 }
 
 public static class TlsTester
