@@ -297,12 +297,12 @@ public sealed partial class SeldaDex
     private static long Price(JsonObject p, int years, int san)
     {
         var per = (p["prices"]?["periods"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().FirstOrDefault(x => (int)x["period"]! == years);
-        return (long)(per?["price"] ?? 0) + san * (long)(p["prices"]?["san"] ?? 0);
+        return (long)(per?["price"] ?? 0L) + san * (long)(p["prices"]?["san"] ?? 0L);
     }
 
     private Reply? Pay(JsonObject o)
     {
-        long bal = (long)(Account["balance"] ?? 0), price = (long)(o["price"] ?? 0);
+        long bal = (long)(Account["balance"] ?? 0L), price = (long)(o["price"] ?? 0L);
         if (bal < price) return Err("INSUFFICIENT_BALANCE", $"Số dư không đủ: cần {price:N0}đ, còn {bal:N0}đ.", 402);
         Account["balance"] = bal - price;
         o["paid"] = true;

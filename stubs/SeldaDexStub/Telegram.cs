@@ -64,7 +64,7 @@ public sealed class Telegram(Store store)
                 case "say" when test:
                 {
                     var ups = store.List(bot, "updates");
-                    long id = (long)(bot["next_update_id"] ?? 1);
+                    long id = (long)(bot["next_update_id"] ?? 1L);
                     bot["next_update_id"] = id + 1;
                     var chat = new JsonObject { ["id"] = long.Parse(q["chat_id"]), ["type"] = q["title"] == "" ? "private" : "group" };
                     if (q["title"] != "") chat["title"] = q["title"]; else chat["first_name"] = q["name"] == "" ? "Khách" : q["name"];

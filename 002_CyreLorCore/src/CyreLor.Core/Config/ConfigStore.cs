@@ -300,7 +300,7 @@ public sealed class TelegramSettings
     public bool AllowCommands { get; set; } = true;
     public List<string> AllowedChatIds { get; set; } = new();
     public bool AutoPair { get; set; } = true;
-    public int PollSeconds { get; set; } = 25;
+    public int PollSeconds { get; set; } = 3;
 }
 
 public sealed class QuanLySettings

@@ -71,7 +71,7 @@ public sealed class TelegramCommandBot
 
     private async Task PollOnceAsync(CancellationToken ct)
     {
-        var url = $"https://api.telegram.org/bot{Token}/getUpdates?timeout=30&limit=20"
+        var url = _cfg.Current.Telegram.ApiUrl.Replace("{token}", Token) + "getUpdates?timeout=30&limit=20"
                   + (_offset > 0 ? "&offset=" + _offset : "");
         var json = await _http.GetStringAsync(url, ct);
         using var doc = JsonDocument.Parse(json);
