@@ -521,7 +521,7 @@ public sealed class SettingsForm : Form
     {
         var detected = AppInstallers.DetectAll(_cfg);
         _appsDetected.Text = "Trên máy này: " + string.Join(" · ",
-            detected.Select(d => (d.Installed ? "✔ " : "✖ ") + d.Name + (string.IsNullOrWhiteSpace(d.Detail) ? "" : " (" + d.Detail + ")")));
+            detected.Select(d => (d.Detected ? "✔ " : "✖ ") + d.Name + (string.IsNullOrWhiteSpace(d.Version) ? "" : " (" + d.Version + ")")));
 
         return Page("Ứng dụng khác",
             _appsDetected,

@@ -138,7 +138,7 @@ public sealed class IisManager : IWebHostManager
         // SSL binding của chính Windows (kèm App-ID) — mọi thứ đang lắng nghe cổng HTTPS.
         try
         {
-            var (_, stdout, _) = WebServerCommon.Run(
+            var (_, stdout) = WebServerCommon.Run(
                 Path.Combine(Environment.SystemDirectory, "netsh.exe"), "http show sslcert", timeoutSec: 120);
             var khoi = stdout.Split('\n').Select(x => x.Trim()).Where(x =>
                 x.StartsWith("IP:port", StringComparison.OrdinalIgnoreCase) ||

@@ -165,7 +165,7 @@ public sealed class ApacheInstaller : IAppCertInstaller
             list.Add(new()
             {
                 ["dich_vu"] = inst.ServiceName, ["exe"] = inst.Exe, ["phien_ban"] = version.Output.Trim(), ["tep_cau_hinh"] = inst.ConfigFile, ["listen"] = listens,
-                ["kiem_cau_hinh"] = new Dictionary<string, object?> { ["ma_thoat"] = test.ExitCode, ["ket_qua"] = test.Output.Trim() },
+                ["kiem_cau_hinh"] = new Dictionary<string, object?> { ["ma_thoat"] = test.Code, ["ket_qua"] = test.Output.Trim() },
                 ["virtualhost"] = hosts, ["tep_chung_chi"] = tep });
         }
         return list;
@@ -235,7 +235,7 @@ public sealed class ApacheInstaller : IAppCertInstaller
                     continue;
                 }
                 var test = WebServerCommon.Run(inst.Exe, $"-t -d \"{inst.ServerRoot}\" -f \"{inst.ConfigFile}\"");
-                if (test.ExitCode != 0 && !test.Output.Contains("Syntax OK", StringComparison.OrdinalIgnoreCase))
+                if (test.Code != 0 && !test.Output.Contains("Syntax OK", StringComparison.OrdinalIgnoreCase))
                 {
                     foreach (var (f, bak) in edited) File.Copy(bak, f, true);
                     log.Add(inst.ServerRoot + ": cấu hình sai sau khi sửa nên đã khôi phục bản cũ (" + test.Output.Split('\n').FirstOrDefault() + ")");
@@ -250,7 +250,7 @@ public sealed class ApacheInstaller : IAppCertInstaller
                     if (!r.Ok)
                     {
                         var re = WebServerCommon.Run(inst.Exe, "-k restart -n \"" + inst.ServiceName + "\"");
-                        log.Add(re.ExitCode == 0 ? "đã nạp lại bằng httpd -k restart" : "httpd -k restart lỗi: " + re.Output);
+                        log.Add(re.Code == 0 ? "đã nạp lại bằng httpd -k restart" : "httpd -k restart lỗi: " + re.Output);
                     }
                 }
                 else log.Add("Apache (" + inst.Exe + ") chạy không qua dịch vụ Windows — hãy khởi động lại thủ công để áp dụng (XAMPP/Wamp: bấm Stop rồi Start Apache trong Control Panel)");

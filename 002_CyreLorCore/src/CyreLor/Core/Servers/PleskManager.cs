@@ -216,7 +216,7 @@ public sealed class PleskManager : IWebHostManager
 
     public string? ResolveWebRoot(string domain)
     {
-        var site = ListSites().FirstOrDefault(s => s.Hosts.Any(h => h.DomainMatches(domain) || domain.DomainMatches(h)));
+        var site = ListSites().FirstOrDefault(s => s.Hosts.Any(h => CertTools.DomainMatches(h, domain) || CertTools.DomainMatches(domain, h)));
         if (site != null && !string.IsNullOrWhiteSpace(site.PhysicalPath)) return site.PhysicalPath;
         var bare = domain.StartsWith("*.") ? domain[2..] : domain;
         return ResolveWebRootViaCli(bare);

@@ -250,7 +250,7 @@ public sealed class NginxInstaller : IAppCertInstaller
                     .ToList();
                 if (names.Count == 0 || names.Any(n => domains.Any(d => Certificates.CertTools.DomainMatches(d, n))))
                 {
-                    var cnt = WebServerCommon.ReplaceDirective(ref block, "ssl_certificate_key", keyFile, quoteValue: false);
+                    var cnt = WebServerCommon.ReplaceDirective(ref block, "ssl_certificate_key", keyFile, quoteValue: true);
                     // ssl_certificate_key nằm gọn trong dòng đó — thay certificate bằng cách tự khớp cụm cuối.
                     cnt += ReplaceCertificateOnly(ref block, certFile);
                     if (cnt > 0) { blocks++; replaced += cnt; }
@@ -267,7 +267,7 @@ public sealed class NginxInstaller : IAppCertInstaller
     {
         var rx = new Regex(@"^(?<indent>[ \t]*)ssl_certificate(?![_a-z])[ \t]+(?<value>[^;\r\n]+);", RegexOptions.IgnoreCase | RegexOptions.Multiline);
         int count = 0;
-        block = rx.Replace(block, m => { count++; return m.Groups["indent"].Value + "ssl_certificate " + certFile.Replace("\\", "/") + ";"; });
+        block = rx.Replace(block, m => { count++; return m.Groups["indent"].Value + "ssl_certificate \"" + certFile.Replace("\\", "/") + "\";"; });
         return count;
     }
 

@@ -123,16 +123,26 @@ public static class WebServerCommon
     }
 
     /// <summary>Thay giá trị của một chỉ thị trong nội dung cấu hình; trả về số lần thay.</summary>
-    public static int ReplaceDirective(ref string content, string directive, string newValue, bool quoteValue)
+    public static int ReplaceDirective(ref string content, string directive, string newValue, bool quoteValue = true, bool addIfMissing = false)
     {
-        var rx = new Regex(@"^(?<indent>[ \t]*)(?<name>" + Regex.Escape(directive) + @")[ \t]+(?<value>[^\r\n;]+)(?<end>;?)[ \t]*$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+        var rx = new Regex(@"^(?<indent>[ \t]*)(?<name>" + Regex.Escape(directive) + @")[ \t]+(?<value>[^\r\n;]+)(?<end>;?)[ \t]*(?=\r?$)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
         int count = 0;
+        var v = quoteValue ? "\"" + newValue.Replace("\\", "/") + "\"" : newValue.Replace("\\", "/");
         content = rx.Replace(content, m =>
         {
             count++;
-            var v = quoteValue ? "\"" + newValue.Replace("\\", "/") + "\"" : newValue.Replace("\\", "/");
             return m.Groups["indent"].Value + m.Groups["name"].Value + " " + v + m.Groups["end"].Value;
         });
+        if (count == 0 && addIfMissing)
+        {
+            // Thêm chỉ thị ngay trước dòng đóng khối (</VirtualHost>), thụt lề như dòng thứ hai của khối.
+            var nl = content.Contains("\r\n") ? "\r\n" : "\n";
+            var indent = Regex.Match(content, @"\n(?<i>[ \t]+)\S").Groups["i"].Value;
+            var close = Regex.Match(content, @"^[ \t]*</", RegexOptions.Multiline);
+            var line = indent + directive + " " + v + nl;
+            content = close.Success ? content.Insert(close.Index, line) : content.TrimEnd() + nl + line;
+            count = 1;
+        }
         return count;
     }
 }
