@@ -32,6 +32,7 @@ public sealed partial class SeldaDex
                 BatDauCap(o, req.CreateSigningRequestPem(), (string?)o["dcv_method"] ?? "http", (string?)o["approver_email"] ?? "");
                 o["key"] = rsa.ExportPkcs8PrivateKeyPem();
                 if (status is "active" or "issued") Cap(o, (int?)o["init_days"]);
+                o["order_valid_till"] ??= o["valid_till"]?.DeepClone();
                 o.Remove("init_days");
             }
             store.Save();
@@ -114,14 +115,15 @@ public sealed partial class SeldaDex
                 return o is null ? CanDon() : Ok(Wire(o, true));
             case "getDomainAlternative":
                 if (o is null) return CanDon();
-                return Ok(new JsonObject { ["domain"] = (string?)o["domain"], ["dcv"] = Dcv(o, (string?)o["csr"] ?? "", "all") });
+                return Ok(new JsonObject { ["domain"] = (string?)o["domain"], ["dcv"] = Dcv(o, (string?)o["csr"] ?? "", (string?)o["dcv_method"] is { Length: > 0 } m ? m : "all") });
             case "getDcvFromCsr":
             {
                 var csr = q["csr"];
                 var names = CsrNames(csr);
                 if (q["domain"] != "" && !names.Contains(q["domain"], StringComparer.OrdinalIgnoreCase)) names.Insert(0, q["domain"]);
                 var tam = new JsonObject { ["domain"] = q["domain"], ["san"] = new JsonArray(names.Skip(1).Select(n => (JsonNode?)n).ToArray()), ["unique_code"] = (string?)o?["unique_code"] ?? "" };
-                return Ok(new JsonObject { ["domain"] = q["domain"], ["dcv"] = Dcv(tam, csr, q["method"] == "" ? "all" : q["method"]) });
+                var cach = q["method"] != "" ? q["method"] : (string?)o?["dcv_method"] is { Length: > 0 } mo ? mo : "all";
+                return Ok(new JsonObject { ["domain"] = q["domain"], ["dcv"] = Dcv(tam, csr, cach) });
             }
             case "changeValidation":
                 if (o is null) return CanDon();

@@ -418,6 +418,38 @@ public class X509Certificate2Collection : System.Security.Cryptography.X509Certi
     }
 }
 
+/// <summary>
+/// Kho chứng chỉ giữ cả khóa riêng: X509Store.Add của Mono chỉ ghi chứng chỉ, bỏ mất khóa; dưới Mono khóa được
+/// ghi vào kho khóa (máy hoặc người dùng) theo tên chứa = vân tay, nơi Mono tìm khóa khi đọc lại kho.
+/// </summary>
+public sealed class X509Store : IDisposable
+{
+    private readonly System.Security.Cryptography.X509Certificates.X509Store _s;
+
+    public X509Store(StoreName storeName, StoreLocation storeLocation) { _s = new(storeName, storeLocation); }
+    public X509Store(string storeName, StoreLocation storeLocation) { _s = new(storeName, storeLocation); }
+
+    public string? Name => _s.Name;
+    public StoreLocation Location => _s.Location;
+    public System.Security.Cryptography.X509Certificates.X509Certificate2Collection Certificates => _s.Certificates;
+    public void Open(OpenFlags flags) => _s.Open(flags);
+    public void Close() => _s.Close();
+    public void Remove(X509Certificate2 certificate) => _s.Remove(certificate);
+    public void Dispose() => _s.Dispose();
+
+    public void Add(X509Certificate2 certificate)
+    {
+        _s.Add(certificate);
+        if (Type.GetType("Mono.Runtime") is null || !certificate.HasPrivateKey || certificate.GetRSAPrivateKey() is not RSA rsa) return;
+        var p = new CspParameters { KeyContainerName = Convert.ToHexString(certificate.GetCertHash()) };
+        if (Location == StoreLocation.LocalMachine) p.Flags = CspProviderFlags.UseMachineKeyStore;
+        using var csp = new RSACryptoServiceProvider(p);
+        csp.ImportParameters(rsa.ExportParameters(true));
+        csp.PersistKeyInCsp = true;   // Mono ghi khóa vào kho khi bật cờ này
+
+    }
+}
+
 /// <summary>Bộ dựng tên phân biệt (X.500) theo thứ tự thêm vào.</summary>
 public sealed class X500DistinguishedNameBuilder
 {

@@ -197,7 +197,7 @@ public sealed class AgentEngine : IDisposable
         await _busy.WaitAsync(ct);
         try
         {
-            var page = await _api.GetOrdersPageAsync(1, SoDonMoiTrang, q: tuKhoa, ct: ct);
+            var page = await _api.GetOrdersPageAsync(1, SoDonMoiTrang, domain: tuKhoa, ct: ct);
             var ds = page.DanhSach.Where(o => o.Status is not ("cancelled" or "rejected" or "refunded")).ToList();
             ds = LocDonQuanLy(ds);
             var sites = ListLocalHosts();
@@ -350,7 +350,7 @@ public sealed class AgentEngine : IDisposable
             if (loc.Count > 0)
             {
                 foreach (var kh in loc)
-                    orders.AddRange(await _api.GetOrdersAsync(customerUser: kh, ct: ct));
+                    orders.AddRange(await _api.GetOrdersAsync(customer: kh, ct: ct));
                 TongDonMayChu = orders.Count;
                 TrangDaTai = 1;
                 TongSoTrang = 1;
@@ -493,7 +493,7 @@ public sealed class AgentEngine : IDisposable
             try
             {
                 Say($"[{orderId}] Đang hỏi nhà cung cấp xem chứng chỉ mới đã cấp chưa…");
-                await _api.GetOrderStatusAsync(orderId, force: true, ct);
+                await _api.GetOrderStatusAsync(orderId, refresh: true, ct);
                 _api.XoaNhoTam(orderId);
                 var moi = await _api.GetOrderDetailsAsync(orderId, ct);
                 if (!moi.ReissuePending) Say($"[{orderId}] Nhà cung cấp đã cấp chứng chỉ mới.");
@@ -933,7 +933,7 @@ public sealed class AgentEngine : IDisposable
             try
             {
                 _api.XoaNhoTam(orderId);
-                var stApi = await _api.GetOrderStatusAsync(orderId, force: true, ct);
+                var stApi = await _api.GetOrderStatusAsync(orderId, refresh: true, ct);
                 if (!string.IsNullOrWhiteSpace(stApi.Crt) || stApi.Status == "active")
                 {
                     _api.XoaNhoTam(orderId);
@@ -1003,7 +1003,8 @@ public sealed class AgentEngine : IDisposable
             return new();
         var names = d.AllDomains.ToList();
         if (names.Count == 0) names.Add(d.Domain);
-        var method = !string.IsNullOrWhiteSpace(st.DcvMethod) ? st.DcvMethod : ChooseDcvMethod(d);
+        var method = !string.IsNullOrWhiteSpace(st.DcvMethod) ? st.DcvMethod
+            : !string.IsNullOrWhiteSpace(d.DcvMethod) ? d.DcvMethod : ChooseDcvMethod(d);
         if (DcvCalculator.IsWildcard(names)) method = "dns";
         List<DcvChallenge> list;
         try
@@ -1131,7 +1132,7 @@ public sealed class AgentEngine : IDisposable
         var d = await _api.GetOrderDetailsAsync(orderId, ct);
         var muc = ChuanHoaDcv(!string.IsNullOrWhiteSpace(phuongThuc) ? phuongThuc! : d.DcvMethod);
         // Ưu tiên giá trị máy chủ trả; không có thì lấy trong chi tiết đơn, cuối cùng mới tự tính.
-        var actuals = await _api.GetDomainAlternativeAsync(orderId, force: false, ct);
+        var actuals = await _api.GetDomainAlternativeAsync(orderId, fresh: false, ct);
         if (actuals.Count == 0)
         {
             actuals = d.Dcv;
@@ -1212,7 +1213,7 @@ public sealed class AgentEngine : IDisposable
         try
         {
             // Lấy giá trị xác thực: từ máy chủ, rồi từ chi tiết đơn, rồi tự tính, cuối cùng nhờ máy chủ tính từ CSR.
-            var challenges = await _api.GetDomainAlternativeAsync(orderId, force: false, ct);
+            var challenges = await _api.GetDomainAlternativeAsync(orderId, fresh: false, ct);
             if (challenges.Count == 0)
             {
                 var d = await _api.GetOrderDetailsAsync(orderId, ct);
@@ -1470,7 +1471,7 @@ public sealed class AgentEngine : IDisposable
         if (cach > ràng.DaysBefore || cach < -30) return;
         var tag = d.OrderValidTill.Value.ToString("yyyy-MM-dd");
 
-        if (ràng.Mode == RenewMode.NotifyOnly)
+        if (ràng.Mode == RenewMode.Notify)
         {
             if (st.RenewNotifiedFor == tag) return;
             await _telegram.NotifyAsync(

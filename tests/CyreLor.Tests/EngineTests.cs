@@ -1,0 +1,147 @@
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using CyreLor.Core;
+using CyreLor.Core.Config;
+using CyreLor.Core.Engine;
+using CyreLor.Core.State;
+
+namespace CyreLor.Tests;
+
+/// <summary>AgentEngine dựng như giao diện dựng (new ConfigStore(), new StateStore()) trên các bản thay thế.</summary>
+public class EngineTests : IDisposable
+{
+    private readonly StubServer _stub = new();
+    private readonly string _iis = Path.Combine(TestDir.New(), "applicationHost.config");
+
+    public EngineTests()
+    {
+        foreach (var f in new[] { AppPaths.StateFile, AppPaths.ConfigFile }) if (File.Exists(f)) File.Delete(f);
+        var cache = Path.Combine(AppPaths.RootDir, "cache");
+        if (Directory.Exists(cache)) Directory.Delete(cache, true);
+        var cfg = _stub.Config(AppPaths.ConfigFile);
+        cfg.CloudflareToken = "cf-demo-token";
+        cfg.TelegramToken = TelegramTests.Token;
+        cfg.Current.Dcv.CloudflareEnabled = true;
+        cfg.Current.Dcv.Order = new() { "dns", "http" };
+        cfg.Current.RootCa.TestAfterInstall = false;
+        cfg.Current.Telegram.Enabled = true;
+        cfg.Current.Telegram.ChatId = "7002";
+        cfg.Save();
+        File.WriteAllText(_iis, """
+            <configuration><system.applicationHost><sites>
+              <site name="Shop"><application path="/"><virtualDirectory path="/" physicalPath="/srv/shop" /></application>
+                <bindings><binding protocol="http" bindingInformation="*:80:shop.example.vn" /><binding protocol="http" bindingInformation="*:80:www.shop.example.vn" /></bindings></site>
+              <site name="Expiring"><bindings><binding protocol="https" bindingInformation="*:443:expiring.example.vn" /></bindings></site>
+            </sites></system.applicationHost></configuration>
+            """);
+        Environment.SetEnvironmentVariable("IIS_APPHOST_CONFIG", _iis);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("IIS_APPHOST_CONFIG", null);
+        _stub.Dispose();
+        foreach (var name in new[] { StoreName.My, StoreName.CertificateAuthority })
+        {
+            using var s = new X509Store(name, StoreLocation.LocalMachine);
+            s.Open(OpenFlags.ReadWrite);
+            foreach (var c in s.Certificates.Cast<X509Certificate2>().Where(c => c.Subject.Contains("example.vn") || c.Subject.Contains("SeldaDex Stub")).ToList())
+            {
+                s.Remove(c);
+                using var csp = new System.Security.Cryptography.RSACryptoServiceProvider(new System.Security.Cryptography.CspParameters
+                { KeyContainerName = c.Thumbprint, Flags = System.Security.Cryptography.CspProviderFlags.UseMachineKeyStore }) { PersistKeyInCsp = false };
+                csp.Clear();
+            }
+        }
+    }
+
+    /// <summary>Khóa riêng đi cùng chứng chỉ trong kho máy (Mono giữ khóa ở kho khóa máy, tên chứa = vân tay).</summary>
+    private static bool CoKhoa(X509Certificate2 cert)
+    {
+        if (cert.HasPrivateKey) return true;
+        var p = new System.Security.Cryptography.CspParameters { KeyContainerName = cert.Thumbprint,
+            Flags = System.Security.Cryptography.CspProviderFlags.UseMachineKeyStore | System.Security.Cryptography.CspProviderFlags.UseExistingKey };
+        using var csp = new System.Security.Cryptography.RSACryptoServiceProvider(p);
+        return !csp.PublicOnly && Convert.ToBase64String(csp.ExportParameters(false).Modulus) == Convert.ToBase64String(cert.GetRSAPublicKey()!.ExportParameters(false).Modulus);
+    }
+
+    private static AgentEngine Engine() => new(new ConfigStore(), new StateStore());
+
+    [Fact]
+    public async Task Refresh_LietKeDon_EngineSauDocTuCache()
+    {
+        using var e = Engine();
+        var items = await e.RefreshAsync();
+        Assert.Equal(5, items.Count);
+        var shop = items.Single(i => i.OrderId == "M01001");
+        Assert.Equal("Đang hoạt động", shop.StatusText);
+        Assert.Equal(501, shop.Customer);
+        Assert.True(shop.DaysLeft is >= 198 and <= 200);
+        Assert.True(shop.OnThisServer);
+        Assert.False(items.Single(i => i.OrderId == "M01005").OnThisServer);
+
+        using var e2 = Engine();
+        Assert.True(e2.DaNapTuCache);
+        Assert.Equal(items.Select(i => i.OrderId), e2.Items.Select(i => i.OrderId));
+        Assert.Equal(502, e2.Items.Single(i => i.OrderId == "M01003").Customer);
+    }
+
+    [Fact]
+    public async Task CapLaiKhoaTaiMay_XacThucDnsRoiCaiVaoKhoMayVaIis()
+    {
+        using var e = Engine();
+        await e.RefreshAsync();
+        var r = await e.ReissueAsync("M01001");
+        Assert.True(r.Success, r.Message);
+        Assert.StartsWith("Đã cấp lại và cài luôn", r.Message);
+
+        var item = e.Items.Single(i => i.OrderId == "M01001");
+        Assert.Equal(InstallState.Installed, item.Install);
+        Assert.Contains("Iis:Shop", item.InstalledOn);
+        using var my = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+        my.Open(OpenFlags.ReadOnly);
+        var cert = my.Certificates.Find(X509FindType.FindByThumbprint, item.LocalThumbprint, false).Cast<X509Certificate2>().Single();
+        Assert.True(CoKhoa(cert));
+        Assert.Contains(item.LocalThumbprint, File.ReadAllText(_iis));
+        Assert.Contains("\"type\": \"CNAME\"", File.ReadAllText(_stub.DataFile));
+    }
+
+    [Fact]
+    public async Task XacThucDonEmail_CanNguoiDuyet_DonLaBaoLoiApi()
+    {
+        using var e = Engine();
+        var r = await e.ValidateAsync("M01004");
+        Assert.False(r.Success);
+        Assert.Contains("xác thực bằng thư", r.Message);
+        Assert.Contains("admin@approver.example.vn", r.Message);
+        Assert.DoesNotContain("Cloudflare", r.Message);
+
+        var loi = await e.ValidateAsync("M09999");
+        Assert.False(loi.Success);
+        Assert.Contains("Không tìm thấy đơn M09999", loi.Message);
+    }
+
+    [Fact]
+    public async Task ChayHangNgay_CapLaiDonToiHan_DonSapHetChiBaoKhongTra()
+    {
+        var cfg = new ConfigStore();
+        cfg.Current.Cert.ReissueDaysBefore = 5;
+        cfg.Save();
+        using var e = Engine();
+        e.SetReissueSchedule("M01001", 250, 0);
+        await e.RunDailyAsync();
+
+        using var doc = JsonDocument.Parse(File.ReadAllText(_stub.DataFile));
+        var orders = doc.RootElement.GetProperty("orders").EnumerateArray().ToList();
+        var shop = orders.Single(o => o.GetProperty("order_id").GetString() == "M01001");
+        Assert.Equal(2, shop.GetProperty("versions").GetArrayLength());
+        Assert.Equal(5, orders.Count);
+        Assert.Equal(0, doc.RootElement.GetProperty("account").GetProperty("balance").GetInt64());
+        var expiring = orders.Single(o => o.GetProperty("order_id").GetString() == "M01003");
+        Assert.Equal(1, expiring.GetProperty("versions").GetArrayLength());
+
+        var tin = TelegramTests.TinDaGui(_stub, "7002");
+        Assert.Contains(tin, t => t.Contains("Kỳ hạn đơn sắp hết: expiring.example.vn"));
+        Assert.NotNull(new StateStore().Current.LastDailyRun);
+    }
+}
