@@ -41,6 +41,12 @@ public class EngineTests : IDisposable
     {
         Environment.SetEnvironmentVariable("IIS_APPHOST_CONFIG", null);
         _stub.Dispose();
+        GoChungChi();
+    }
+
+    /// <summary>Gỡ chứng chỉ của các đơn thử (và khóa của chúng) khỏi kho máy.</summary>
+    internal static void GoChungChi()
+    {
         foreach (var name in new[] { StoreName.My, StoreName.CertificateAuthority })
         {
             using var s = new X509Store(name, StoreLocation.LocalMachine);

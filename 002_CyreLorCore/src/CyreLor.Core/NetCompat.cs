@@ -17,7 +17,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
-namespace CyreLor;
+namespace CyreLor
+{
 
 public enum X509ChainTrustMode { System = 0, CustomRootTrust = 1 }
 public enum CertificateRequestLoadOptions { Default = 0, SkipSignatureValidation = 1, UnsafeLoadCertificateExtensions = 2 }
@@ -115,6 +116,13 @@ public static class NetCompat
         return parts.ToArray();
     }
 
+    public static string[] Split(this string s, char c, int count, StringSplitOptions o) => s.Split(new[] { c }, count, o);
+
+    extension(string)
+    {
+        public static string Join(char separator, IEnumerable<string> values) => string.Join(separator.ToString(), values);
+    }
+
     public static bool StartsWith(this string s, char c) => s.Length > 0 && s[0] == c;
     public static bool EndsWith(this string s, char c) => s.Length > 0 && s[s.Length - 1] == c;
 
@@ -179,6 +187,14 @@ public static class NetCompat
 
         public System.Security.Cryptography.X509Certificates.X509Certificate2Collection CustomTrustStore => p.ExtraStore;
     }
+
+    public static Task<string?> ReadLineAsync(this StreamReader r, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        return r.ReadLineAsync()!;
+    }
+
+    public static Task WriteAsync(this Stream s, byte[] buffer, CancellationToken ct) => s.WriteAsync(buffer, 0, buffer.Length, ct);
 
     // ---- Giao diện ----
     extension(Application)
@@ -450,6 +466,19 @@ public sealed class X509Store : IDisposable
     }
 }
 
+/// <summary>StreamReader với các tham số tùy chọn như .NET 5+ (leaveOpen: true mà không cần kể đủ tham số).</summary>
+public class StreamReader(Stream stream, Encoding encoding, bool detectEncodingFromByteOrderMarks = true, int bufferSize = -1, bool leaveOpen = false)
+    : System.IO.StreamReader(stream, encoding, detectEncodingFromByteOrderMarks, bufferSize > 0 ? bufferSize : 1024, leaveOpen);
+
+/// <summary>Tạo named pipe có ACL (.NET 5+ tách ra gói System.IO.Pipes.AccessControl).</summary>
+public static class NamedPipeServerStreamAcl
+{
+    public static System.IO.Pipes.NamedPipeServerStream Create(string pipeName, System.IO.Pipes.PipeDirection direction, int maxNumberOfServerInstances,
+        System.IO.Pipes.PipeTransmissionMode transmissionMode, System.IO.Pipes.PipeOptions options, int inBufferSize, int outBufferSize,
+        System.IO.Pipes.PipeSecurity? pipeSecurity)
+        => new(pipeName, direction, maxNumberOfServerInstances, transmissionMode, options, inBufferSize, outBufferSize, pipeSecurity);
+}
+
 /// <summary>Bộ dựng tên phân biệt (X.500) theo thứ tự thêm vào.</summary>
 public sealed class X500DistinguishedNameBuilder
 {
@@ -597,5 +626,22 @@ public sealed class CertificateRequest
                 throw new CryptographicException("Chữ ký của CSR không hợp lệ.");
         }
         return req;
+    }
+}
+
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>Cắt mảng theo khoảng (arr[a..b]) mà trình biên dịch cần; net48 không có.</summary>
+    internal static class RuntimeHelpers
+    {
+        public static T[] GetSubArray<T>(T[] array, Range range)
+        {
+            var (offset, length) = range.GetOffsetAndLength(array.Length);
+            var kq = new T[length];
+            Array.Copy(array, offset, kq, 0, length);
+            return kq;
+        }
     }
 }
