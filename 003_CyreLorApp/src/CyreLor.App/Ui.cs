@@ -42,7 +42,7 @@ public static class Ui
     /// <summary>Một đơn vị độ cao = chiều cao font hiện tại của form (tự mang theo DPI và phông chữ người dùng).</summary>
     public static int Em(this Control c, float times = 1f) => (int)Math.Round(c.Font.Height * times);
 
-    public static Button MakeButton(string text, EventHandler onClick, bool primary = false)
+    public static Button MakeButton(string text, EventHandler onClick, bool primary = false, bool accent = false, bool kieuDo = false)
     {
         var b = new Button
         {
@@ -55,7 +55,7 @@ public static class Ui
             FlatStyle = FlatStyle.System,
             UseMnemonic = false            // dấu & trong nhãn giữ nguyên, không bị nhận là phím tắt
         };
-        if (primary) b.Font = new Font(b.Font, System.Drawing.FontStyle.Bold);
+        if (primary || accent || kieuDo) b.Font = new Font(b.Font, System.Drawing.FontStyle.Bold);
         SuaKichThuocToiThieu(b);
         b.FontChanged += (_, _) => SuaKichThuocToiThieu(b);
         b.Click += onClick;
@@ -70,7 +70,7 @@ public static class Ui
         b.MinimumSize = new Size((int)(b.Font.Height * 5.4), (int)(b.Font.Height * 2.1));
     }
 
-    public static Label MakeLabel(string text, bool bold = false, bool dim = false)
+    public static Label MakeLabel(string text, bool bold = false, bool dim = false, bool gray = false, bool muted = false, bool italic = false, bool wrap = false)
     {
         var l = new Label
         {
@@ -79,21 +79,25 @@ public static class Ui
             Margin = new Padding(3, 6, 3, 3),
             TextAlign = ContentAlignment.MiddleLeft
         };
-        if (bold) l.Font = new Font(l.Font, System.Drawing.FontStyle.Bold);
-        if (dim) l.ForeColor = SystemColors.GrayText;
+        if (bold || italic) l.Font = new Font(l.Font, (bold ? FontStyle.Bold : FontStyle.Regular) | (italic ? FontStyle.Italic : FontStyle.Regular));
+        if (dim || gray || muted) l.ForeColor = SystemColors.GrayText;
+        if (wrap) l.MaximumSize = new Size(l.Font.Height * 40, 0);   // chữ dài xuống dòng
         return l;
     }
 
-    public static TextBox MakeText(string value = "", bool password = false, int widthEm = 24)
+    public static TextBox MakeText(string value = "", bool password = false, int widthEm = 24, int height = 0, bool multiline = false, int rows = 0)
     {
         var t = new TextBox
         {
             Text = value,
             UseSystemPasswordChar = password,
+            Multiline = multiline,
             Margin = new Padding(3),
             Anchor = AnchorStyles.Left | AnchorStyles.Right
         };
-        // Chiều rộng tính theo chiều cao font.
+        // Chiều rộng tính theo chiều cao font (height/rows ở nơi gọi cũng là độ rộng tính bằng em).
+        if (height > 0) widthEm = height;
+        if (rows > 0) widthEm = rows;
         t.Width = (int)(t.Font.Height * widthEm * 0.62);
         return t;
     }

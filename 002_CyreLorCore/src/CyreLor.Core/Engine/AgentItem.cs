@@ -62,6 +62,7 @@ public sealed class AgentItem
         InstallState.Outdated => "Cần cài bản mới",
         InstallState.Missing => "Chưa cài",
         InstallState.NotOnThisServer => "Không ở máy này",
+        InstallState.Failed => "Cài lỗi",
         _ => "—",
     };
 }

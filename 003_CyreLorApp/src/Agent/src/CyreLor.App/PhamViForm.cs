@@ -39,8 +39,8 @@ public sealed class PhamViForm : Form
         var c = cfg.Current.QuanLy;
         _tatCa.Checked = c.CheDo == CheDoQuanLy.TatCa;
         _danhSach.Checked = c.CheDo == CheDoQuanLy.DanhSach;
-        _tenMien.Checked = c.CheDo == CheDoQuanLy.MauTenMien;
-        _trenMay.Checked = c.CheDo == CheDoQuanLy.DonTrenMayNay;
+        _tenMien.Checked = c.CheDo == CheDoQuanLy.TenMien;
+        _trenMay.Checked = c.CheDo == CheDoQuanLy.TrenMayNay;
         _mau.Text = string.Join(", ", c.MauTenMien);
 
         var cheDo = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(10, 8, 10, 4) };
@@ -201,8 +201,8 @@ public sealed class PhamViForm : Form
     {
         var q = _cfg.Current.QuanLy;
         q.CheDo = _danhSach.Checked ? CheDoQuanLy.DanhSach
-            : _tenMien.Checked ? CheDoQuanLy.MauTenMien
-            : _trenMay.Checked ? CheDoQuanLy.DonTrenMayNay
+            : _tenMien.Checked ? CheDoQuanLy.TenMien
+            : _trenMay.Checked ? CheDoQuanLy.TrenMayNay
             : CheDoQuanLy.TatCa;
         q.DanhSachDon = _daChon.ToList();
         q.MauTenMien = _mau.Text.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)
@@ -212,7 +212,7 @@ public sealed class PhamViForm : Form
             _cfg.Save();
             AppLog.Info($"Phạm vi quản lý: {q.CheDo}" +
                         (q.CheDo == CheDoQuanLy.DanhSach ? $" ({q.DanhSachDon.Count} đơn)" : "") +
-                        (q.CheDo == CheDoQuanLy.MauTenMien ? " (" + string.Join(", ", q.MauTenMien) + ")" : ""), "gui");
+                        (q.CheDo == CheDoQuanLy.TenMien ? " (" + string.Join(", ", q.MauTenMien) + ")" : ""), "gui");
             DialogResult = DialogResult.OK;
             Close();
         }

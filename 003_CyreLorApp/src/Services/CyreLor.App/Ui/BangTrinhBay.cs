@@ -109,7 +109,7 @@ public sealed class BangTrinhBay : Panel
     }
 
     /// <summary>Nhãn + giá trị chỉ đọc.</summary>
-    public void Dong(string nhan, string giatri, Color? nen = null, bool dam = false)
+    public void Dong(string nhan, string giatri, Color? nen = null, bool dam = false, bool noi = false)
     {
         var l = new Label
         {
@@ -130,7 +130,7 @@ public sealed class BangTrinhBay : Panel
             BackColor = nen ?? SystemColors.Window,
             Margin = new Padding(0, 4, 0, 2),
         };
-        if (dam) t.Font = new Font(t.Font, FontStyle.Bold);
+        if (dam || noi) t.Font = new Font(t.Font, FontStyle.Bold);   // noi: giá trị nổi bật
         _bang.Controls.Add(l);
         _bang.Controls.Add(t);
         _oChu.Add((t, t.Text, null, 0));

@@ -9,5 +9,7 @@ public enum InstallState
     /// <summary>Đã cài cert nhưng không phải cert hiện tại.</summary>
     Outdated,
     /// <summary>Thumbprint khớp cert giữ private key cục bộ.</summary>
-    Installed
+    Installed,
+    /// <summary>Lần cài gần nhất không thành công.</summary>
+    Failed
 }
