@@ -10,31 +10,37 @@ namespace CyreLor.Tests;
 public sealed class StubServer : IDisposable
 {
     public static readonly string RepoRoot = TimGoc();
-    public int Port { get; } = FreePort();
+    public int Port { get; private set; }
     public string Url => $"http://127.0.0.1:{Port}";
     public string DataFile { get; }
     /// <summary>Máy chủ web cục bộ nhận mọi tên miền thử (bản thay thế tải tệp DCV tại đây).</summary>
     public WebRoot Web { get; } = new();
-    private readonly Process _p;
+    private Process _p = null!;
 
-    public StubServer(Func<string, string>? sua = null)
+    public StubServer()
     {
         DataFile = Path.Combine(TestDir.New(), "stub-data.json");
         var data = File.ReadAllText(Path.Combine(RepoRoot, "stubs/SeldaDexStub/data.json"));
-        File.WriteAllText(DataFile, sua?.Invoke(data) ?? data);
+        File.WriteAllText(DataFile, data);
         var dll = Path.Combine(RepoRoot, "stubs/SeldaDexStub/bin/Debug/net10.0/SeldaDexStub.dll");
-        _p = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {Port} --data \"{DataFile}\" --http-to 127.0.0.1:{Web.Port}")
-        { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-        _p.OutputDataReceived += (_, _) => { };
-        _p.ErrorDataReceived += (_, _) => { };
-        _p.BeginOutputReadLine(); _p.BeginErrorReadLine();
-        using var h = new HttpClient();
-        for (int i = 0; i < 300; i++)
+        var loi = new StringBuilder();
+        for (int lan = 0; lan < 3; lan++)   // cổng vừa chọn có thể bị chiếm trước khi bản thay thế kịp mở: thử cổng khác
         {
-            try { h.GetAsync(Url + "/ping").GetAwaiter().GetResult(); return; }
-            catch { Thread.Sleep(100); }
+            Port = FreePort();
+            _p = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port {Port} --data \"{DataFile}\" --http-to 127.0.0.1:{Web.Port}")
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+            _p.OutputDataReceived += (_, _) => { };
+            _p.ErrorDataReceived += (_, e) => { lock (loi) loi.AppendLine(e.Data); };
+            _p.BeginOutputReadLine(); _p.BeginErrorReadLine();
+            using var h = new HttpClient();
+            for (int i = 0; i < 600 && !_p.HasExited; i++)
+            {
+                try { h.GetAsync(Url + "/ping").GetAwaiter().GetResult(); return; }
+                catch { Thread.Sleep(100); }
+            }
+            try { _p.Kill(); } catch { }
         }
-        throw new InvalidOperationException("Bản thay thế không khởi động được.");
+        throw new InvalidOperationException("Bản thay thế không khởi động được: " + loi);
     }
 
     /// <summary>Cấu hình agent trỏ vào bản thay thế (API key của dữ liệu phát hành).</summary>
