@@ -52,7 +52,6 @@ public static class NetCompat
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static long Clamp(long v, long min, long max) => v < min ? min : v > max ? max : v;
         public static double Clamp(double v, double min, double max) => v < min ? min : v > max ? max : v;
-        public static decimal Clamp(decimal v, decimal min, decimal max) => v < min ? min : v > max ? max : v;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     }
 
@@ -124,14 +123,11 @@ public static class NetCompat
     }
 
     public static bool StartsWith(this string s, char c) => s.Length > 0 && s[0] == c;
-    public static bool EndsWith(this string s, char c) => s.Length > 0 && s[s.Length - 1] == c;
 
     public static void Deconstruct<TK, TV>(this KeyValuePair<TK, TV> kv, out TK key, out TV value) { key = kv.Key; value = kv.Value; }
 
     public static IEnumerable<TR> Select<TR>(this MatchCollection m, Func<Match, TR> f) => m.Cast<Match>().Select(f);
     public static IEnumerable<TR> SelectMany<TR>(this MatchCollection m, Func<Match, IEnumerable<TR>> f) => m.Cast<Match>().SelectMany(f);
-    public static IEnumerable<Match> Where(this MatchCollection m, Func<Match, bool> f) => m.Cast<Match>().Where(f);
-    public static bool Any(this MatchCollection m, Func<Match, bool> f) => m.Cast<Match>().Any(f);
 
     public static void Kill(this Process p, bool entireProcessTree)
     {
