@@ -77,4 +77,23 @@ public class ServiceTests
         Assert.True(sw.Elapsed < TimeSpan.FromSeconds(5), sw.Elapsed.ToString());
         Assert.Null(await IpcProtocol.SendAsync(new IpcRequest("RELOAD")));
     }
+
+    [Fact]
+    public async Task Ipc_DichVuTraLoiPingVaLenhLa()
+    {
+        // Như Worker dựng kênh lệnh.
+        var cfg = new ConfigStore(Path.Combine(TestDir.New(), "config.json"));
+        var state = new StateStore(Path.Combine(TestDir.New(), "state.json"));
+        using var engine = new AgentEngine(cfg, state);
+        using var cts = new CancellationTokenSource();
+        _ = new CyreLor.Service.IpcServer(engine, cfg, state).RunAsync(cts.Token);
+        try
+        {
+            Assert.True(await IpcProtocol.IsServiceAliveAsync());
+            var r = await IpcProtocol.SendAsync(new IpcRequest("XOAHET"));
+            Assert.False(r!.Success);
+            Assert.Equal("Lệnh không hiểu: XOAHET", r.Message);
+        }
+        finally { cts.Cancel(); }
+    }
 }

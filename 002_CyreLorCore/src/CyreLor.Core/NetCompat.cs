@@ -472,7 +472,9 @@ public static class NamedPipeServerStreamAcl
     public static System.IO.Pipes.NamedPipeServerStream Create(string pipeName, System.IO.Pipes.PipeDirection direction, int maxNumberOfServerInstances,
         System.IO.Pipes.PipeTransmissionMode transmissionMode, System.IO.Pipes.PipeOptions options, int inBufferSize, int outBufferSize,
         System.IO.Pipes.PipeSecurity? pipeSecurity)
-        => new(pipeName, direction, maxNumberOfServerInstances, transmissionMode, options, inBufferSize, outBufferSize, pipeSecurity);
+        // Ngoài Windows không áp được ACL (Mono mở socket rồi mới từ chối); quyền ghi chỉ-chủ của tệp socket giới hạn thay.
+        => new(pipeName, direction, maxNumberOfServerInstances, transmissionMode, options, inBufferSize, outBufferSize,
+            Environment.OSVersion.Platform == PlatformID.Win32NT ? pipeSecurity : null);
 }
 
 /// <summary>Bộ dựng tên phân biệt (X.500) theo thứ tự thêm vào.</summary>
