@@ -72,6 +72,7 @@ public class ConfigAndCsrTests
         Assert.Empty(ConfigStore.TachDanhSachPin("https://seldadex.com/DatMua/"));
         Assert.Equal("4521", ConfigStore.TachMaDon("https://seldadex.com/DatMua/?pin=Ab12cd&order=4521"));
         Assert.Equal("4521", ConfigStore.TachMaDon(" 4521 "));
+        Assert.Equal("M01001", ConfigStore.TachMaDon("M01001"));
         Assert.Equal("", ConfigStore.TachMaDon("Ab12cd"));
     }
 

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Xml.Linq;
+using CyreLor.Core;
 using CyreLor.Core.Apps;
 using CyreLor.Core.Config;
 using CyreLor.Core.Servers;
@@ -65,10 +66,15 @@ public class InstallTargetTests
         Environment.SetEnvironmentVariable("IIS_APPHOST_CONFIG", file);
         try
         {
-            var iis = new IisManager(new IisSettings());
+            var cfg = new ConfigStore(Path.Combine(TestDir.New(), "config.json"));
+            var iis = new IisManager(cfg.Current.Iis);
             Assert.True(iis.IsAvailable);
             const string thumb = "0123456789ABCDEF0123456789ABCDEF01234567";
-            var r = iis.InstallCertificate("shop.example.vn", new CertInstallRequest { Thumbprint = thumb, Domains = ["shop.example.vn", "www.shop.example.vn"] });
+            var req = new CertInstallRequest { Thumbprint = thumb, Domains = ["shop.example.vn", "www.shop.example.vn"] };
+            var r = iis.InstallCertificate("shop.example.vn", req);
+            Assert.True(r.Success, r.Message);
+            // Cài lại: binding đã mang chứng chỉ này vẫn là đã cài.
+            r = iis.InstallCertificate("shop.example.vn", req);
             Assert.True(r.Success, r.Message);
 
             var sites = iis.ListSites();
@@ -82,10 +88,50 @@ public class InstallTargetTests
             Assert.Null(https.Single(b => (string?)b.Attribute("bindingInformation") == "*:444:shop.example.vn").Attribute("certificateHash"));
             Assert.Equal("11BB", sites.Single(s => s.Name == "Khac").CertThumbprint);
 
-            Environment.SetEnvironmentVariable("IIS_APPHOST_CONFIG", file + ".khong-co");
+            // Giao diện lưu cấu hình, dịch vụ nạp lại: IisManager dựng từ trước thấy giá trị mới.
+            var gui = new ConfigStore(cfg.FilePath);
+            gui.Current.Iis.Enabled = false;
+            gui.Save();
+            cfg.Load();
             Assert.False(iis.IsAvailable);
+
+            Environment.SetEnvironmentVariable("IIS_APPHOST_CONFIG", file + ".khong-co");
+            Assert.False(new IisManager(new IisSettings()).IsAvailable);
         }
         finally { Environment.SetEnvironmentVariable("IIS_APPHOST_CONFIG", null); }
+    }
+
+    [Fact]
+    public void Nginx_CaiLai_GiuNguyenCauHinh_VanKiemVaNapLai()
+    {
+        var dir = TestDir.New();
+        var conf = Path.Combine(dir, "nginx.conf");
+        File.WriteAllText(conf, "server {\n    listen 443 ssl;\n    server_name shop.example.vn;\n    ssl_certificate old.crt;\n    ssl_certificate_key old.key;\n}\n");
+        // nginx giả: ghi lại từng lệnh (-t, -s reload) rồi báo thành công.
+        var exe = Path.Combine(dir, "nginx.exe");
+        File.WriteAllText(exe, $"#!/bin/sh\necho \"$@\" >> \"{dir}/lenh.txt\"\n");
+        System.Diagnostics.Process.Start("chmod", $"+x \"{exe}\"")!.WaitForExit();
+        using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        try
+        {
+            using (var k = hklm.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\nginx-thu")) k.SetValue("ImagePath", $"\"{exe}\" -p \"{dir}\" -c \"{conf}\"");
+            var nginx = new NginxInstaller(new OtherAppsSettings());
+            var req = new CertInstallRequest { CrtPem = "CRT", CaPem = "CA", KeyPem = "KEY", Domains = ["shop.example.vn"] };
+            Assert.True(nginx.Install(req).Success);
+            var lan1 = File.ReadAllText(conf);
+            var luc1 = File.GetLastWriteTimeUtc(conf);
+            var saoLuu = Directory.GetFiles(AppPaths.BackupDir).Length;
+
+            var r = nginx.Install(req);
+            Assert.True(r.Success, r.Message);
+            Assert.Equal(lan1, File.ReadAllText(conf));
+            Assert.Equal(luc1, File.GetLastWriteTimeUtc(conf));
+            Assert.Equal(saoLuu, Directory.GetFiles(AppPaths.BackupDir).Length);
+            var lenh = File.ReadAllLines(Path.Combine(dir, "lenh.txt"));
+            Assert.Equal(2, lenh.Count(l => l.StartsWith("-t ")));
+            Assert.Equal(2, lenh.Count(l => l.StartsWith("-s reload ")));
+        }
+        finally { hklm.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services\nginx-thu", false); }
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -47,17 +48,22 @@ public sealed class ConfigStore
     {
         lock (_lock)
         {
+            AppConfig moi;
             try
             {
-                Current = File.Exists(FilePath)
+                moi = File.Exists(FilePath)
                     ? JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(FilePath, Encoding.UTF8), JsonOpts) ?? new AppConfig()
                     : new AppConfig();
             }
             catch (Exception ex)
             {
                 AppLog.Error("Không đọc được config.json, dùng mặc định", ex, "config");
-                Current = new AppConfig();
+                moi = new AppConfig();
             }
+            // Cập nhật tại chỗ: IisManager, PleskManager, AppInstallers giữ các mục của Current từ lúc dựng.
+            foreach (var muc in typeof(AppConfig).GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+                foreach (var p in muc.PropertyType.GetProperties().Where(p => p.CanWrite))
+                    p.SetValue(muc.GetValue(Current), p.GetValue(muc.GetValue(moi)));
         }
     }
 
@@ -109,13 +115,13 @@ public sealed class ConfigStore
         return kq;
     }
 
-    /// <summary>Mã đơn: tham số order=/id= trong đường dẫn, hoặc chữ số trần.</summary>
+    /// <summary>Mã đơn như API trả (chữ cái đầu rồi chữ số, vd. M01001): tham số order=/id= trong đường dẫn, hoặc mã trần.</summary>
     public static string TachMaDon(string? text)
     {
         var s = (text ?? "").Trim();
-        var m = Regex.Match(s, @"[?&](?:order|id|ma_don)=(\d+)", RegexOptions.IgnoreCase);
+        var m = Regex.Match(s, @"[?&](?:order|id|ma_don)=([A-Za-z]*\d+)", RegexOptions.IgnoreCase);
         if (m.Success) return m.Groups[1].Value;
-        return Regex.IsMatch(s, @"^\d+$") ? s : "";
+        return Regex.IsMatch(s, @"^[A-Za-z]*\d+$") ? s : "";
     }
 }
 

@@ -202,6 +202,7 @@ public sealed class IisManager : IWebHostManager
                             changed = true;
                             logs.Add($"{site.Name}: cập nhật binding https cho {host}");
                         }
+                        else logs.Add($"{site.Name}: binding https cho {host} đã dùng chứng chỉ này");
                     }
                     else if (_cfg.CreateMissingBinding)
                     {

@@ -222,7 +222,9 @@ public sealed class ApacheInstaller : IAppCertInstaller
                     string text; try { text = File.ReadAllText(file); } catch { continue; }
                     if (text.IndexOf("SSLCertificateFile", StringComparison.OrdinalIgnoreCase) < 0) continue;
                     var updated = UpdateVirtualHosts(text, request.Domains, certFile, keyFile, chainFile, out var changedBlocks);
-                    if (changedBlocks == 0 || updated == text) continue;
+                    if (changedBlocks == 0) continue;
+                    // Khối đã trỏ vào tệp của agent (cài lại / cấp lại): không sửa, nhưng vẫn kiểm và nạp lại.
+                    if (updated == text) { changedFiles += changedBlocks; log.Add($"{Path.GetFileName(file)}: {changedBlocks} khối VirtualHost đã dùng tệp chứng chỉ của agent"); continue; }
                     var bak = WebServerCommon.Backup(file);
                     File.WriteAllText(file, updated, new System.Text.UTF8Encoding(false));
                     edited.Add((file, bak));

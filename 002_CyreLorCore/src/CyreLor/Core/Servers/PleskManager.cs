@@ -66,7 +66,8 @@ public sealed class PleskManager : IWebHostManager
         try
         {
             list = ListViaCli();
-            if (list.Count == 0) list = ListViaApiAsync().GetAwaiter().GetResult();
+            // Chạy trên thread pool: chờ đồng bộ trên luồng giao diện mà await quay về luồng đó là khóa chết.
+            if (list.Count == 0) list = Task.Run(() => ListViaApiAsync()).GetAwaiter().GetResult();
         }
         catch (Exception ex) { AppLog.Error("Không lấy được danh sách tên miền từ Plesk", ex, "plesk"); }
         _cache = list; _cacheAt = DateTime.UtcNow;

@@ -166,7 +166,9 @@ public sealed class NginxInstaller : IAppCertInstaller
                     try { text = File.ReadAllText(file); } catch { continue; }
                     if (text.IndexOf("ssl_certificate", StringComparison.OrdinalIgnoreCase) < 0) continue;
                     var updated = UpdateServerBlocks(text, request.Domains, certFile, keyFile, out var blocks);
-                    if (blocks == 0 || updated == text) continue;
+                    if (blocks == 0) continue;
+                    // Khối đã trỏ vào tệp của agent (cài lại / cấp lại): không sửa, nhưng vẫn kiểm và nạp lại.
+                    if (updated == text) { totalBlocks += blocks; messages.Add($"{Path.GetFileName(file)}: {blocks} khối server đã dùng tệp chứng chỉ của agent"); continue; }
 
                     var backup = WebServerCommon.Backup(file);
                     File.WriteAllText(file, updated, new UTF8Encoding(false));
