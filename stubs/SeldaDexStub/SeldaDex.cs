@@ -222,13 +222,13 @@ public sealed partial class SeldaDex
                 if (p is null) return Err("PRODUCT_NOT_FOUND", "Không có sản phẩm này.");
                 var moi = NewOrder(pid, int.TryParse(q["period"], out var y) ? y : 1, int.TryParse(q["customer"], out var c) ? c : 0,
                     Price(p, int.TryParse(q["period"], out var y2) ? y2 : 1, int.TryParse(q["san"], out var s) ? s : 0));
-                if ((q["payment"] is "" or "sodu") && Pay(moi) is Reply loi) { Orders.Remove(moi); return loi; }
                 return Ok(new JsonObject { ["order_id"] = (string?)moi["order_id"] });
             }
             case "activateOrder":
             {
                 if (o is null) return CanDon();
                 if ((string?)o["status"] is not ("new" or "incomplete")) return Err("ORDER_ACTIVATED", "Đơn đã được kích hoạt.");
+                if ((bool?)o["paid"] != true) return Err("ORDER_NOT_PAID", "Đơn chưa thanh toán (payOrder trước khi kích hoạt).", 402);
                 var names = CsrNames(q["csr"]);
                 if (names.Count == 0) return Err("INVALID_CSR", "CSR không hợp lệ.");
                 o["domain"] = names[0];

@@ -11,13 +11,20 @@ public class ConfigAndCsrTests
     [Fact]
     public void CsrFactory_TaoCsrVaKhoa_ChungChiCapTuCsrTimDuocKhoa()
     {
-        var csr = CsrFactory.Create("shop.example.vn", new[] { "www.shop.example.vn" }, organization: "Cty A");
+        var csr = CsrFactory.Create("shop.example.vn", new[] { "www.shop.example.vn" }, 3072, organization: "Cty A", email: "it@shop.example.vn");
         Assert.True(File.Exists(csr.KeyFile));
 
         var der = Convert.FromBase64String(csr.CsrPem.Replace("-----BEGIN CERTIFICATE REQUEST-----", "")
             .Replace("-----END CERTIFICATE REQUEST-----", "").Trim());
         var req = CertificateRequest.LoadSigningRequest(der, HashAlgorithmName.SHA256);
         Assert.Contains("CN=shop.example.vn", req.SubjectName.Name);
+        Assert.Equal(3072, req.PublicKey.Key.KeySize);
+        // Một phần mở rộng SAN (OID 2.5.29.17) mang cả tên miền lẫn email.
+        var hex = BitConverter.ToString(der);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(hex, "06-03-55-1D-11"));
+        var chu = System.Text.Encoding.ASCII.GetString(der);
+        Assert.Contains("www.shop.example.vn", chu);
+        Assert.Contains("it@shop.example.vn", chu);
 
         var ca = new TestCa("Test CA");
         var leaf = ca.Issue("shop.example.vn", req.PublicKey.ExportSubjectPublicKeyInfo(), "shop.example.vn");

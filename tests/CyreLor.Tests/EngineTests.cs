@@ -1,6 +1,7 @@
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using CyreLor.Core;
+using CyreLor.Core.Api;
 using CyreLor.Core.Config;
 using CyreLor.Core.Engine;
 using CyreLor.Core.State;
@@ -125,6 +126,40 @@ public class EngineTests : IDisposable
         var loi = await e.ValidateAsync("M09999");
         Assert.False(loi.Success);
         Assert.Contains("Không tìm thấy đơn M09999", loi.Message);
+    }
+
+    [Fact]
+    public async Task MuaChungChi_TruSoDuThiTraTienVaKichHoat_KhongTruThiDonChoThanhToan()
+    {
+        using var stub = new StubServer(d => d.Replace("\"balance\": 0,", "\"balance\": 300000,"));
+        stub.Config(AppPaths.ConfigFile);
+        using var e = Engine();
+        var sp = (await e.GetProductsAsync()).Single(p => p.Id == 1);
+        PurchaseRequest Mua(bool truSoDu) => new()
+        {
+            Product = sp, Domain = "moi.example.vn", San = ["www.moi.example.vn"], DcvMethod = "dns", PayFromBalance = truSoDu,
+            Admin = new ContactInfo { FirstName = "A", LastName = "Nguyen", Email = "it@moi.example.vn", Phone = "0901000001" },
+        };
+
+        var (ok, daTra, msg) = await e.PurchaseAsync(Mua(true));
+        Assert.True(ok, msg);
+        var (ok2, _, msg2) = await e.PurchaseAsync(Mua(false));
+        Assert.False(ok2);
+
+        using var doc = JsonDocument.Parse(File.ReadAllText(stub.DataFile));
+        Assert.Equal(50000, doc.RootElement.GetProperty("account").GetProperty("balance").GetInt64());
+        var moi = doc.RootElement.GetProperty("orders").EnumerateArray().Where(o => o.GetProperty("order").GetInt32() > 1005).ToList();
+        Assert.Equal(2, moi.Count);
+        var tra = moi.Single(o => o.GetProperty("order_id").GetString() == daTra);
+        Assert.True(tra.GetProperty("paid").GetBoolean());
+        Assert.NotEqual("new", tra.GetProperty("status").GetString());
+        var csr = Convert.FromBase64String(string.Concat(tra.GetProperty("csr").GetString()!.Split('\n').Where(l => !l.StartsWith("-----"))));
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(BitConverter.ToString(csr), "06-03-55-1D-11"));
+        Assert.Contains("it@moi.example.vn", System.Text.Encoding.ASCII.GetString(csr));
+        var cho = moi.Single(o => o.GetProperty("order_id").GetString() != daTra);
+        Assert.False(cho.GetProperty("paid").GetBoolean());
+        Assert.Equal("new", cho.GetProperty("status").GetString());
+        Assert.Contains("đã tạo đơn " + cho.GetProperty("order_id").GetString(), msg2);
     }
 
     [Fact]

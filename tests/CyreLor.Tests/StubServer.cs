@@ -17,11 +17,12 @@ public sealed class StubServer : IDisposable
     public WebRoot Web { get; } = new();
     private Process _p = null!;
 
-    public StubServer()
+    /// <param name="doiDuLieu">Sửa dữ liệu mẫu của lần chạy này (vd. cho tài khoản số dư).</param>
+    public StubServer(Func<string, string>? doiDuLieu = null)
     {
         DataFile = Path.Combine(TestDir.New(), "stub-data.json");
         var data = File.ReadAllText(Path.Combine(RepoRoot, "stubs/SeldaDexStub/data.json"));
-        File.WriteAllText(DataFile, data);
+        File.WriteAllText(DataFile, doiDuLieu?.Invoke(data) ?? data);
         var dll = Path.Combine(RepoRoot, "stubs/SeldaDexStub/bin/Debug/net10.0/SeldaDexStub.dll");
         var loi = new StringBuilder();
         for (int lan = 0; lan < 3; lan++)   // cổng vừa chọn có thể bị chiếm trước khi bản thay thế kịp mở: thử cổng khác

@@ -26,7 +26,7 @@ public static class CsrFactory
         if (!string.IsNullOrWhiteSpace(department)) dn.AddOrganizationalUnitName(department.Trim());
         dn.AddCommonName(commonName);
 
-        using var rsa = RSA.Create(keySize);
+        using var rsa = new RSACryptoServiceProvider(keySize);   // Mono bỏ qua kích cỡ của RSA.Create(int) (luôn 1024 bit)
         var req = new CertificateRequest(dn.Build(), rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 
         // SAN: luôn gồm CN + danh sách SAN (bỏ trùng)
@@ -40,13 +40,9 @@ public static class CsrFactory
         {
             var sb = new SubjectAlternativeNameBuilder();
             foreach (var n in names) sb.AddDnsName(n);
+            // Email cùng một phần mở rộng SAN: hai phần mở rộng cùng OID thì CreateSigningRequest từ chối.
+            if (!string.IsNullOrWhiteSpace(email)) sb.AddEmailAddress(email);
             req.CertificateExtensions.Add(sb.Build(critical: false));
-        }
-        if (!string.IsNullOrWhiteSpace(email))
-        {
-            var sbEmail = new SubjectAlternativeNameBuilder();
-            sbEmail.AddEmailAddress(email);
-            req.CertificateExtensions.Add(sbEmail.Build(critical: false));
         }
 
         var csrDer = req.CreateSigningRequest();

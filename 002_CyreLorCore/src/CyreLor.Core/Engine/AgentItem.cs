@@ -6,7 +6,13 @@ public sealed class AgentItem
     public string OrderId { get; set; } = "";
     public int Order { get; set; }
     public string Domain { get; set; } = "";
-    public List<string> San { get; set; } = new();
+    /// <summary>Mọi tên của đơn, tên miền chính đứng đầu (<c>san</c> của API không kèm tên chính).</summary>
+    public List<string> San
+    {
+        get => new[] { Domain }.Concat(_san).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        set => _san = value ?? new();
+    }
+    private List<string> _san = new();
     public string ProductName { get; set; } = "";
     public string Brand { get; set; } = "";
     public int Customer { get; set; }

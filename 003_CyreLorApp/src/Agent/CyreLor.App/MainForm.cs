@@ -718,6 +718,7 @@ public sealed class MainForm : Form
             return;
         }
         string method = dialog.PhuongThuc; // chốt trước khi chạy nền
+        string email = dialog.EmailXacThuc; // địa chỉ chọn cho tên miền của đơn đầu
         await RunBusyAsync("Đang gửi cấp lại…", async ct =>
         {
             foreach (AgentItem item in items)
@@ -726,7 +727,7 @@ public sealed class MainForm : Form
                 string? csr = dialog.TaoKhoaMoi
                     ? ReissueForm.TaoCsrCho(item, dialog.KichThuocKhoa, dialog.ThuMucLuu, _cfg.Current.Cert.Csr)?.CsrPem
                     : "";
-                InstallResult result = await _engine.ReissueAsync(item.OrderId, method, csr, ct);
+                InstallResult result = await _engine.ReissueAsync(item.OrderId, method, csr, item == items[0] ? email : null, ct);
                 AppLog.Info($"[{item.OrderId}] Cấp lại: {result.Message}", "gui");
             }
             await _engine.RefreshAsync(ct);
