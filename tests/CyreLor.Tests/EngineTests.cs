@@ -94,6 +94,20 @@ public class EngineTests : IDisposable
     }
 
     [Fact]
+    public async Task Refresh_DonDoiMaChuaTaiLaiChiTiet_LanSauVanTaiLai()
+    {
+        using var e = Engine();
+        await e.RefreshAsync();
+        await e.CapNhatDonDoiAsync();                                 // nhớ chi tiết mọi đơn
+        await e.Api.ReissueOrderAsync("M01003", "", null, "dns");     // đơn đổi trên máy chủ
+        await e.RefreshAsync();
+        Assert.Contains("M01003", e.DonVuaDoi);
+        await e.RefreshAsync();                                       // chi tiết chưa tải lại: vẫn là đơn đã đổi
+        Assert.Contains("M01003", e.DonVuaDoi);
+        Assert.Equal("processing", e.Items.Single(i => i.OrderId == "M01003").Status);
+    }
+
+    [Fact]
     public async Task CapLaiKhoaTaiMay_XacThucDnsRoiCaiVaoKhoMayVaIis()
     {
         using var e = Engine();

@@ -43,11 +43,17 @@ public sealed class DebugSession(SeldaDexApi api, string orderId)
     /// <summary>Mục nhật ký phiên mới từ lần đọc trước.</summary>
     public async Task<JsonElement> NhatKyAsync()
     {
-        var d = await GoiAsync("debugLog", new() { ["after"] = _sau.ToString() });
-        if (d.TryGetProperty("items", out var items) && items.ValueKind == JsonValueKind.Array)
-            foreach (var it in items.EnumerateArray()) _sau = Math.Max(_sau, SeldaDexApi.Long(it, "id"));
-        return d;
+        await _doc.WaitAsync();   // lần đọc định kỳ và lần đọc sau "Gửi" không chồng nhau: cùng _sau thì trả trùng mục
+        try
+        {
+            var d = await GoiAsync("debugLog", new() { ["after"] = _sau.ToString() });
+            if (d.TryGetProperty("items", out var items) && items.ValueKind == JsonValueKind.Array)
+                foreach (var it in items.EnumerateArray()) _sau = Math.Max(_sau, SeldaDexApi.Long(it, "id"));
+            return d;
+        }
+        finally { _doc.Release(); }
     }
+    private readonly SemaphoreSlim _doc = new(1, 1);
 
     public async Task<JsonElement> QuyenSuaAsync(int minutes) => Phien(await GoiAsync("debugPermit", new() { ["minutes"] = minutes.ToString() }));
 

@@ -87,8 +87,7 @@ public sealed class KhoDuLieu : IDisposable
         lock (_lock)
         {
             var d = Doc<DonDaNho>(TepDon(o.OrderId)) ?? new DonDaNho();
-            d.Tom = o;
-            d.MocDoi = Moc(o);
+            d.Tom = o;   // mốc đổi chỉ đặt khi ghi chi tiết: đơn đổi mà chưa tải lại chi tiết vẫn là đã đổi
             d.LuuLuc = DateTime.Now;
             Ghi(TepDon(o.OrderId), d);
         }

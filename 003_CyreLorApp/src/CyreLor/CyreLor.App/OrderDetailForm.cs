@@ -6,6 +6,7 @@ using CyreLor.Core.Config;
 using CyreLor.Core.Dcv;
 using CyreLor.Core.Engine;
 using CyreLor.Core.Servers;
+using CyreLor.Core.State;
 
 namespace CyreLor.App;
 
@@ -614,7 +615,7 @@ public sealed class OrderDetailForm : Form
             b.Dong("Cấp bởi", RootCaManager.Cn(cert.Issuer));
             b.Dong("Serial", cert.SerialNumber);
             b.Dong("Vân tay SHA-1", cert.Thumbprint);
-            b.Dong("Thuật toán", $"{cert.SignatureAlgorithm.FriendlyName}  ·  khóa {cert.GetPublicKey().Length * 8} bit");
+            b.Dong("Thuật toán", $"{cert.SignatureAlgorithm.FriendlyName}  ·  khóa {cert.GetRSAPublicKey()?.KeySize ?? cert.GetECDsaPublicKey()?.KeySize} bit");
             b.Dong("Hiệu lực", $"{cert.NotBefore:dd/MM/yyyy} → {cert.NotAfter:dd/MM/yyyy}");
 
             b.Nhom("Tên miền trong chứng chỉ");
@@ -893,7 +894,8 @@ public sealed class OrderDetailForm : Form
     /// <summary>Đổi lịch cấp lại đã lưu cho riêng đơn này.</summary>
     private void DatLichCapLai()
     {
-        using var f = new ReissueScheduleForm(_cfg, 0, 0);
+        var st = new StateStore().Current.Get(_item.OrderId);   // mở với lịch riêng đang có, như MainForm.SetSchedule
+        using var f = new ReissueScheduleForm(_cfg, st.ReissueDaysBeforeOverride, st.ReissueEveryDaysOverride);
         if (f.ShowDialog(this) != DialogResult.OK) return;
         _engine.SetReissueSchedule(_item.OrderId, f.DaysBefore, f.EveryDays);
         Ui.Info($"Đã đặt lịch cấp lại cho {_item.Domain}: trước hạn {f.DaysBefore} ngày" +

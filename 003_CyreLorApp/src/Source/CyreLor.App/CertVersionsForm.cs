@@ -91,6 +91,7 @@ public sealed class CertVersionsForm : Form
         Cursor = Cursors.WaitCursor;
         try
         {
+            _engine.Api.XoaNhoTam(_item.OrderId);   // như OrderDetailForm.LoadAsync: không đọc bản nhớ 30 giây
             _versions = await _engine.Api.GetCertVersionsAsync(_item.OrderId, true);
             _grid.DataSource = _versions.Select(v => new Row { V = v }).ToList();
             // Tô màu: bản đang dùng = màu "active", bản đã hết hạn = xám, còn lại = màu "new".

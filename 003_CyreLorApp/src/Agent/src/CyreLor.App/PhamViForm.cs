@@ -97,8 +97,14 @@ public sealed class PhamViForm : Form
         Controls.Add(thanhTim);
         Controls.Add(cheDo);
 
-        foreach (var rb in new[] { _tatCa, _danhSach, _tenMien, _trenMay })
-            rb.CheckedChanged += (_, _) => CapNhatBat();
+        var nhom = new[] { _tatCa, _danhSach, _tenMien, _trenMay };
+        foreach (var rb in nhom)
+            rb.CheckedChanged += (_, _) =>
+            {
+                // _tenMien nằm trong hàng riêng (Ui.MakeRow) nên không cùng nhóm radio: tự bỏ chọn các nút kia.
+                if (rb.Checked) foreach (var khac in nhom) if (khac != rb) khac.Checked = false;
+                CapNhatBat();
+            };
         CapNhatBat();
         Shown += async (_, _) => await TaiAsync();
     }

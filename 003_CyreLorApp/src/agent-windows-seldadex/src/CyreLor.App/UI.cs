@@ -198,7 +198,7 @@ public sealed class KiemTraCaiDatForm : Form
             {
                 var r = await CyreLor.Core.Certificates.TlsTester.TestAsync(h, cong);
                 bool trungDon = vanTayDon is not null &&
-                                r.Thumbprint.Equals(vanTayDon, StringComparison.OrdinalIgnoreCase);
+                                string.Equals(r.Thumbprint, vanTayDon, StringComparison.OrdinalIgnoreCase);
                 bool ok = r.Ok && (vanTayDon is null || trungDon);
                 if (ok) dat++;
                 bao.AppendLine(new string('─', 60));
