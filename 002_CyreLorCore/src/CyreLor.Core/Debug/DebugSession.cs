@@ -12,6 +12,7 @@ public sealed class DebugSession(SeldaDexApi api, string orderId)
 {
     private string? _token;
     private long _sau;
+    private readonly SemaphoreSlim _doc = new(1, 1);
 
     public bool DaMo => _token != null;
 
@@ -53,7 +54,6 @@ public sealed class DebugSession(SeldaDexApi api, string orderId)
         }
         finally { _doc.Release(); }
     }
-    private readonly SemaphoreSlim _doc = new(1, 1);
 
     public async Task<JsonElement> QuyenSuaAsync(int minutes) => Phien(await GoiAsync("debugPermit", new() { ["minutes"] = minutes.ToString() }));
 
