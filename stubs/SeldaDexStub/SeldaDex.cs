@@ -42,8 +42,8 @@ public sealed partial class SeldaDex
     private static readonly string[] NoiBo = { "versions", "logs", "validated", "sessions" };
     private readonly HttpClient _http = new(new HttpClientHandler { AllowAutoRedirect = true }) { Timeout = TimeSpan.FromSeconds(10) };
 
-    private static Reply Ok(JsonNode data) => new(200, new JsonObject { ["success"] = true, ["code"] = "OK", ["message"] = "", ["data"] = data });
-    private static Reply Err(string code, string msg, int status = 400) => new(status, new JsonObject { ["success"] = false, ["code"] = code, ["message"] = msg });
+    private static Reply Ok(JsonNode data) => new(200, new JsonObject { ["success"] = 1, ["code"] = "OK", ["message"] = "", ["data"] = data });
+    private static Reply Err(string code, string msg, int status = 400) => new(status, new JsonObject { ["success"] = 0, ["code"] = code, ["message"] = msg });
     private static string Now => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
     private JsonObject Account => store.Section("account");

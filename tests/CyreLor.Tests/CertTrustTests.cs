@@ -54,7 +54,7 @@ public class CertTrustTests
     }
 
     [Fact]
-    public void NhapCaTuPem_ChuoiTinCay_TatRoiBatLaiRoot()
+    public async Task NhapCaTuPem_ChuoiTinCay_TatRoiBatLaiRoot()
     {
         var root = new TestCa("CyreLor Test Root " + Guid.NewGuid().ToString("N")[..6]);
         var inter = new TestCa("CyreLor Test Inter", root);
@@ -63,6 +63,12 @@ public class CertTrustTests
         try
         {
             Assert.False(RootCaManager.AnalyzeChain(leaf).Trusted);
+            using (var web = new WebRoot())
+            {
+                File.WriteAllBytes(Path.Combine(web.Dir, "root.crt"), root.Cert.RawData);
+                Assert.False((await RootCaManager.DownloadAndImportAsync($"http://127.0.0.1:{web.Port}/root.crt", trustedRoot: true)).Item1);
+                Assert.False(Co(StoreName.Root, root.Cert.Thumbprint));
+            }
             var (ok, msg) = RootCaManager.Import(Encoding.ASCII.GetBytes(TestCa.Pem(inter.Cert) + TestCa.Pem(root.Cert)), asRoot: true, sourceLabel: "đơn thử");
             Assert.True(ok, msg);
             Assert.True(Co(StoreName.Root, root.Cert.Thumbprint));

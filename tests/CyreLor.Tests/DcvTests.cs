@@ -67,5 +67,7 @@ public class DcvTests : IDisposable
         Assert.Equal(new[] { "dns", "email" }, DcvCalculator.MethodsFor(names));
         Assert.Equal(new[] { "dns", "http", "https", "email" }, DcvCalculator.MethodsFor(new[] { "a.vn" }));
         Assert.Equal("wild.example.vn", DcvCalculator.Root("*.wild.example.vn"));
+        Assert.True(CertTools.DomainMatches("*.wild.example.vn", "www.wild.example.vn"));
+        Assert.False(CertTools.DomainMatches("*.wild.example.vn", "wild.example.vn"));
     }
 }

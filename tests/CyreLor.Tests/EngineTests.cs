@@ -174,6 +174,13 @@ public class EngineTests : IDisposable
         Assert.False(cho.GetProperty("paid").GetBoolean());
         Assert.Equal("new", cho.GetProperty("status").GetString());
         Assert.Contains("đã tạo đơn " + cho.GetProperty("order_id").GetString(), msg2);
+
+        var csrSai = Mua(false);
+        csrSai.Csr = "không phải CSR";
+        var (ok3, don3, msg3) = await e.PurchaseAsync(csrSai);
+        Assert.False(ok3);
+        Assert.StartsWith("M", don3);
+        Assert.Contains("đã tạo đơn " + don3, msg3);
     }
 
     [Fact]
@@ -198,5 +205,23 @@ public class EngineTests : IDisposable
         var tin = TelegramTests.TinDaGui(_stub, "7002");
         Assert.Contains(tin, t => t.Contains("Kỳ hạn đơn sắp hết: expiring.example.vn"));
         Assert.NotNull(new StateStore().Current.LastDailyRun);
+    }
+
+    [Fact]
+    public async Task ChayHangNgay_TuGiaHanTraTienLoi_KhongTaoThemDonGiaHan()
+    {
+        var cfg = new ConfigStore();
+        cfg.Current.Renew.Mode = RenewMode.Auto;
+        cfg.Current.Renew.MaxAmountVnd = 1_000_000;
+        cfg.Current.Cert.AutoReissue = false;
+        cfg.Save();
+        using var e = Engine();
+        await e.RunDailyAsync();
+        await e.RunDailyAsync();
+
+        using var doc = JsonDocument.Parse(File.ReadAllText(_stub.DataFile));
+        var giaHan = Assert.Single(doc.RootElement.GetProperty("orders").EnumerateArray(), o => o.TryGetProperty("renew_of", out var r) && r.GetString() == "M01003");
+        Assert.False(giaHan.GetProperty("paid").GetBoolean());
+        Assert.Contains(TelegramTests.TinDaGui(_stub, "7002"), t => t.Contains("Gia hạn tự động thất bại: expiring.example.vn"));
     }
 }

@@ -38,13 +38,14 @@ public class InstallTargetTests
 
         var apache = string.Join(nl,
             "<VirtualHost *:443>", "    ServerName shop.example.vn", "    SSLEngine on",
-            "    SSLCertificateFile \"C:/old/shop.crt\"", "    SSLCertificateKeyFile \"C:/old/shop.key\"", "</VirtualHost>",
+            "    SSLCertificateFile \"C:/old/shop.crt\"", "    SSLCertificateKeyFile \"C:/old/shop.key\"",
+            "    <Directory \"C:/www/shop\">", "        Require all granted", "    </Directory>", "</VirtualHost>",
             "<VirtualHost *:443>", "    ServerName other.vn", "    SSLCertificateFile C:/old/other.crt", "</VirtualHost>", "");
         args = new object[] { apache, new List<string> { "shop.example.vn" }, Cert, Key, @"C:\ProgramData\SeldaDex Agent\certs\a-chain.pem", 0 };
         moi = Goi(typeof(ApacheInstaller), "UpdateVirtualHosts", args);
         Assert.Equal(1, (int)args[5]);
         Assert.Contains("    SSLCertificateFile \"C:/ProgramData/SeldaDex Agent/certs/a-fullchain.pem\"" + nl, moi);
-        Assert.Contains("    SSLCertificateChainFile \"C:/ProgramData/SeldaDex Agent/certs/a-chain.pem\"" + nl + "</VirtualHost>", moi);
+        Assert.Contains("    </Directory>" + nl + "    SSLCertificateChainFile \"C:/ProgramData/SeldaDex Agent/certs/a-chain.pem\"" + nl + "</VirtualHost>", moi);
         Assert.Contains("SSLCertificateFile C:/old/other.crt", moi);
         Assert.Equal(1, moi.Split(new[] { "SSLCertificateChainFile" }, StringSplitOptions.None).Length - 1);
     }
@@ -105,16 +106,19 @@ public class InstallTargetTests
     public void Nginx_CaiLai_GiuNguyenCauHinh_VanKiemVaNapLai()
     {
         var dir = TestDir.New();
-        var conf = Path.Combine(dir, "nginx.conf");
+        // include tương đối tính từ thư mục của nginx.conf (conf/), không phải thư mục prefix.
+        Directory.CreateDirectory(Path.Combine(dir, "conf"));
+        File.WriteAllText(Path.Combine(dir, "conf", "nginx.conf"), "http {\n    include shop.conf;\n}\n");
+        var conf = Path.Combine(dir, "conf", "shop.conf");
         File.WriteAllText(conf, "server {\n    listen 443 ssl;\n    server_name shop.example.vn;\n    ssl_certificate old.crt;\n    ssl_certificate_key old.key;\n}\n");
-        // nginx giả: ghi lại từng lệnh (-t, -s reload) rồi báo thành công.
+        // nginx giả: ghi lại từng lệnh (-t, -s reload), viết nhiều ra stderr như nginx -t, rồi báo thành công.
         var exe = Path.Combine(dir, "nginx.exe");
-        File.WriteAllText(exe, $"#!/bin/sh\necho \"$@\" >> \"{dir}/lenh.txt\"\n");
+        File.WriteAllText(exe, $"#!/bin/sh\necho \"$@\" >> \"{dir}/lenh.txt\"\nhead -c 200000 /dev/zero | tr '\\0' x >&2\n");
         System.Diagnostics.Process.Start("chmod", $"+x \"{exe}\"")!.WaitForExit();
         using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
         try
         {
-            using (var k = hklm.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\nginx-thu")) k.SetValue("ImagePath", $"\"{exe}\" -p \"{dir}\" -c \"{conf}\"");
+            using (var k = hklm.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\nginx-thu")) k.SetValue("ImagePath", $"\"{exe}\" -p \"{dir}\"");
             var nginx = new NginxInstaller(new OtherAppsSettings());
             var req = new CertInstallRequest { CrtPem = "CRT", CaPem = "CA", KeyPem = "KEY", Domains = ["shop.example.vn"] };
             Assert.True(nginx.Install(req).Success);
@@ -122,6 +126,7 @@ public class InstallTargetTests
             var luc1 = File.GetLastWriteTimeUtc(conf);
             var saoLuu = Directory.GetFiles(AppPaths.BackupDir).Length;
 
+            Assert.Contains("shop.example.vn-fullchain.pem", lan1);
             var r = nginx.Install(req);
             Assert.True(r.Success, r.Message);
             Assert.Equal(lan1, File.ReadAllText(conf));
@@ -133,6 +138,10 @@ public class InstallTargetTests
         }
         finally { hklm.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services\nginx-thu", false); }
     }
+
+    [Fact]
+    public void PowerShell_Quote_NhanDoiMoiKieuNhayDon()
+        => Assert.Equal("'a''b\u2019\u2019c\u2018\u2018'", PowerShellRunner.Quote("a'b\u2019c\u2018"));
 
     [Fact]
     public void MDaemon_VaFileZilla_GhiVanTayVaDuongDanPem()
@@ -166,6 +175,8 @@ public class InstallTargetTests
             Assert.EndsWith(Path.Combine("filezilla", "fullchain.pem"), fullchain);
             Assert.Equal("CRT\nCA", File.ReadAllText(fullchain));
             Assert.Equal("KEY", File.ReadAllText(x.Descendants("key").Single().Value));
+            r = new FileZillaInstaller(apps).Install(req);   // gia hạn lần sau: cấu hình đã trỏ đúng tệp
+            Assert.True(r.Success, r.Message);
         }
         finally
         {

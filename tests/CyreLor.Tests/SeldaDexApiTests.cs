@@ -81,6 +81,7 @@ public class SeldaDexApiTests : IDisposable
         cfg.OrderPin = "pin1003";
         var ds = await api.GetOrdersAsync();
         Assert.Equal("M01003", Assert.Single(ds).OrderId);
+        Assert.Contains("BEGIN CERTIFICATE", System.Text.Encoding.UTF8.GetString(await api.DownloadCertFileAsync("M01003", "pem")));
         ex = await Assert.ThrowsAsync<SeldaDexApiException>(() => api.GetOrderDetailsAsync("M01001"));
         Assert.Equal("PIN_DENIED", ex.Code);
     }

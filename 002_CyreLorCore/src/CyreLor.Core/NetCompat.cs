@@ -170,7 +170,8 @@ public static class NetCompat
 
     extension(X509ChainPolicy p)
     {
-        /// <summary>CustomRootTrust: neo chuỗi vào CustomTrustStore thay cho kho gốc của máy.</summary>
+        /// <summary>CustomRootTrust: chấp nhận gốc lạ (net48 không neo được chuỗi vào CustomTrustStore khi Build) —
+        /// người gọi phải đối chiếu phần tử cuối của chuỗi với CustomTrustStore.</summary>
         public X509ChainTrustMode TrustMode
         {
             get => (p.VerificationFlags & X509VerificationFlags.AllowUnknownCertificateAuthority) != 0 ? X509ChainTrustMode.CustomRootTrust : X509ChainTrustMode.System;
@@ -184,10 +185,13 @@ public static class NetCompat
         public System.Security.Cryptography.X509Certificates.X509Certificate2Collection CustomTrustStore => p.ExtraStore;
     }
 
-    public static Task<string?> ReadLineAsync(this StreamReader r, CancellationToken ct)
+    public static async Task<string?> ReadLineAsync(this StreamReader r, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
-        return r.ReadLineAsync()!;
+        using var cho = CancellationTokenSource.CreateLinkedTokenSource(ct);   // bỏ đăng ký khỏi ct khi đọc xong
+        var doc = r.ReadLineAsync();
+        if (await Task.WhenAny(doc, Task.Delay(Timeout.Infinite, cho.Token)).ConfigureAwait(false) != doc) throw new OperationCanceledException(ct);
+        return await doc.ConfigureAwait(false);
     }
 
     public static Task WriteAsync(this Stream s, byte[] buffer, CancellationToken ct) => s.WriteAsync(buffer, 0, buffer.Length, ct);
@@ -198,7 +202,7 @@ public static class NetCompat
         public static bool SetHighDpiMode(HighDpiMode mode)
         {
             if (Environment.OSVersion.Platform != PlatformID.Win32NT) return false;
-            try { return SetProcessDpiAwarenessContext(mode == HighDpiMode.PerMonitorV2 ? -4 : mode == HighDpiMode.PerMonitor ? -3 : mode == HighDpiMode.SystemAware ? -2 : -1); }
+            try { return SetProcessDpiAwarenessContext(mode == HighDpiMode.PerMonitorV2 ? -4 : mode == HighDpiMode.PerMonitor ? -3 : mode == HighDpiMode.SystemAware ? -2 : mode == HighDpiMode.DpiUnawareGdiScaled ? -5 : -1); }
             catch { return false; }
         }
     }

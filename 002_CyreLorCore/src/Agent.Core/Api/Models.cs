@@ -260,7 +260,7 @@ public static class DcvParser
         {
             // Tên miền của challenge: trong challenge là CDOMAIN (tên thật domain phải
             // xác thực); 'domain' ở mức cha thường chỉ là tên lưới/nhãn
-            Domain = First(el, "domain", "cdomain", "cn", "fqdn") is { Length: > 0 } d ? d : domain,
+            Domain = First(el, "cdomain", "domain", "cn", "fqdn") is { Length: > 0 } d ? d : domain,
             Method = First(el, "method", "type_dcv", "dcv_method"),
             FileName = First(el, "filename", "file_name", "file", "name_file"),
             FileContent = First(el, "content", "file_content", "value_file", "token"),

@@ -98,7 +98,7 @@ public static class CompatChain
                     test.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
                     test.ChainPolicy.CustomTrustStore.Add(aaa);
                     test.ChainPolicy.VerificationTime = new DateTime(2026, 11, 17);
-                    if (!test.Build(cross))
+                    if (!test.Build(cross) || test.ChainElements[test.ChainElements.Count - 1].Certificate.Thumbprint != aaa.Thumbprint)
                         diag.Add($"{s.Name}: chữ ký AAA trên bản ký chéo không hợp lệ ("
                                       + string.Join(", ", test.ChainStatus.Select(x => x.Status)) + ")");
                 }

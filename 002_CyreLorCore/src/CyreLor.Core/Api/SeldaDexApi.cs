@@ -230,7 +230,7 @@ public sealed class SeldaDexApi : IDisposable
                 {
                     var root = doc.RootElement;
                     bool ok = root.TryGetProperty("success", out var s)
-                              && s.ValueKind == JsonValueKind.True;
+                              && (s.ValueKind == JsonValueKind.True || s.ValueKind == JsonValueKind.Number && s.GetRawText() == "1");
                     if (!ok)
                     {
                         var code = Str(root, "code");
@@ -719,10 +719,20 @@ public sealed class SeldaDexApi : IDisposable
     public async Task<byte[]> DownloadCertFileAsync(string order, string format = "zip", string? pfxPass = null, CancellationToken ct = default)
     {
         var key = _cfg.ApiKey;
-        var url = $"{BaseUrl}/getCert?order={Uri.EscapeDataString(order)}&format={Uri.EscapeDataString(format)}";
-        if (!string.IsNullOrWhiteSpace(pfxPass)) url += $"&pfxpass={Uri.EscapeDataString(pfxPass!)}";
-        using var req = new HttpRequestMessage(HttpMethod.Get, url);
-        req.Headers.TryAddWithoutValidation("API-KEY", key);
+        var args = new Dictionary<string, string> { ["order"] = order, ["format"] = format };
+        if (!string.IsNullOrWhiteSpace(pfxPass)) args["pfxpass"] = pfxPass!;
+        if (_cfg.DungPinDon) args["pin"] = string.Join(",", _cfg.OrderPins);
+        // Cùng hạn mức giờ và khoảng cách giữa hai request như CallAsync.
+        await ChoHanMucGioAsync("getCert", ct);
+        await _gate.WaitAsync(ct);
+        try
+        {
+            var cho = MinInterval - (DateTime.UtcNow - _lastCall);
+            if (cho > TimeSpan.Zero) await Task.Delay(cho, ct);
+            _lastCall = DateTime.UtcNow;
+        }
+        finally { _gate.Release(); }
+        using var req = BuildRequest("getCert", args, false, key);
         using var resp = await _http.SendAsync(req, ct);
         if (!resp.IsSuccessStatusCode)
             throw new SeldaDexApiException($"Tải chứng chỉ thất bại (HTTP {(int)resp.StatusCode}).", "GETCERT", (int)resp.StatusCode);

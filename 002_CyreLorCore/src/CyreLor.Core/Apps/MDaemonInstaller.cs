@@ -141,10 +141,11 @@ public sealed class MDaemonInstaller : IAppCertInstaller
         catch (Exception ex) { return new InstallResult(false, $"Không ghi được MDaemon.ini: {ex.Message}", touched); }
 
         // WorldClient / WebAdmin HTTPS — lỗi ở từng file không dừng cài đặt
+        var daXuLy = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // Windows: webadmin.ini và WebAdmin.ini là một tệp
         foreach (var webFile in new[] { "WorldClient.ini", "webadmin.ini", "WebAdmin.ini" })
         {
             var path = Path.Combine(dir, webFile);
-            if (!File.Exists(path)) continue;
+            if (!File.Exists(path) || !daXuLy.Add(path)) continue;
 
             try
             {

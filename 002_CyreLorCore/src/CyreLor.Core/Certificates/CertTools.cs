@@ -160,7 +160,7 @@ public static class CertTools
         if (certDomain.StartsWith("*."))
         {
             var baseDomain = certDomain[2..];
-            if (host == baseDomain) return true;
+            if (host == baseDomain) return false; // *.a.vn không gồm chính a.vn
             var dot = host.IndexOf('.');
             return dot > 0 && host[(dot + 1)..] == baseDomain;
         }

@@ -28,6 +28,16 @@ public static class RootCaManager
         ("ISRG Root X1", "https://letsencrypt.org/certs/isrgrootx1.der"),
     ];
 
+    /// <summary>SHA-256 của từng root trong <see cref="KnownDownloads"/>: tải qua http nên chỉ tin khi khớp.</summary>
+    private static readonly Dictionary<string, string> KnownSha256 = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["http://crt.usertrust.com/USERTrustRSACertificationAuthority.crt"] = "E793C9B02FD8AA13E21C31228ACCB08119643B749C898964B1746D46C3D4CBD2",
+        ["http://crt.usertrust.com/USERTrustECCCertificationAuthority.crt"] = "4FF460D54B9C86DABFBCFC5712E0400D2BED3FBC4D4FBDAA86E06ADCD2A9AD7A",
+        ["http://crt.comodoca.com/AAACertificateServices.crt"] = "D7A7A0FB5D7E2731D771E9484EBCDEF71D5F0C3E0A2948782BC83EE0EA699EF4",
+        ["https://secure.globalsign.com/cacert/root-r3.crt"] = "CBB522D7B7F127AD6A0113865BDF1CD4102E7D0759AF635A7CF4720DC963C53B",
+        ["https://letsencrypt.org/certs/isrgrootx1.der"] = "96BCEC06264976F37460779ACF28C5A7CFE8A3C0AAE11A8FFCEE05C0BDDF08C6",
+    };
+
     /// <summary>Giá trị CN trong một tên phân biệt (không có CN thì trả nguyên chuỗi).</summary>
     public static string Cn(string dn)
     {
@@ -146,7 +156,11 @@ public static class RootCaManager
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
-            return Import(await http.GetByteArrayAsync(url), trustedRoot, url);
+            var data = await http.GetByteArrayAsync(url);
+            if (trustedRoot && !(KnownSha256.TryGetValue(url, out var sha) && Doc(data) is { Count: > 0 } ds
+                                 && ds.All(c => Convert.ToHexString(c.GetCertHash(System.Security.Cryptography.HashAlgorithmName.SHA256)) == sha)))
+                return (false, $"{url}: chứng chỉ tải về không khớp dấu vân tay SHA-256 đã biết — không cài vào kho Root.");
+            return Import(data, trustedRoot, url);
         }
         catch (Exception ex) { return (false, $"Không tải được {url}: {ex.Message}"); }
     }

@@ -59,7 +59,7 @@ public sealed class TelegramCommandBot
                 if (!Enabled) { await Task.Delay(TimeSpan.FromSeconds(30), ct); continue; }
                 await PollOnceAsync(ct);
             }
-            catch (OperationCanceledException) { break; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
             catch (Exception ex)
             {
                 AppLog.Debug("Bot lệnh lỗi: " + ex.Message, "tgbot");

@@ -43,7 +43,7 @@ public static class PowerShellRunner
 
             var so = new StringBuilder();
             var se = new StringBuilder();
-            p.OutputDataReceived += (_, e) => { if (e.Data != null) so.AppendLine(e.Data); };
+            p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (so) so.AppendLine(e.Data); };
             p.ErrorDataReceived += (_, e) => { if (e.Data != null) se.AppendLine(e.Data); };
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
@@ -51,7 +51,7 @@ public static class PowerShellRunner
             if (!p.WaitForExit(timeoutSeconds * 1000))
             {
                 try { p.Kill(entireProcessTree: true); } catch { }
-                return new PsResult(false, -2, so.ToString(), "Quá thời gian chờ PowerShell (" + timeoutSeconds + "s)");
+                lock (so) return new PsResult(false, -2, so.ToString(), "Quá thời gian chờ PowerShell (" + timeoutSeconds + "s)");
             }
             p.WaitForExit(); // flush async output
             return new PsResult(p.ExitCode == 0, p.ExitCode, so.ToString().Trim(), se.ToString().Trim());
@@ -68,7 +68,7 @@ public static class PowerShellRunner
 
     /// <summary>
     /// Quote một chuỗi PowerShell (dùng khi BẮT BUỘC phải nhúng giá trị vào script — tránh nhúng secret).
-    /// Nhân đôi dấu nháy đơn. Tránh dùng cho mật khẩu/token.
+    /// Nhân đôi dấu nháy đơn (kể cả ‘ ’ ‚ ‛ mà PowerShell cũng coi là nháy đơn). Tránh dùng cho mật khẩu/token.
     /// </summary>
-    public static string Quote(string? s) => "'" + (s ?? "").Replace("'", "''") + "'";
+    public static string Quote(string? s) => "'" + System.Text.RegularExpressions.Regex.Replace(s ?? "", "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
 }

@@ -284,8 +284,8 @@ $out | ConvertTo-Json -Depth 4 -Compress
         string thumb = "", svcUsed = "", err = r.Success ? "" : r.Error;
         try
         {
-            var start = raw.LastIndexOf('{');
-            if (start >= 0)
+            var start = raw.LastIndexOf('\n') + 1;   // ConvertTo-Json -Compress: một dòng cuối (chuỗi bên trong có thể chứa '{')
+            if (start < raw.Length && raw[start] == '{')
             {
                 using var d = System.Text.Json.JsonDocument.Parse(raw[start..]);
                 var root = d.RootElement;

@@ -42,8 +42,9 @@ public sealed class ApacheInstaller : IAppCertInstaller
         {
             liveExes.AddRange(PortOwner.Listeners(443).Where(l => l.Kind == PortOwnerKind.Apache && l.ExePath != "")
                 .Select(l => l.ExePath));
-            liveExes.AddRange(PortOwner.RunningExes("httpd.exe"));
         }
+        catch { }
+        try { liveExes.AddRange(PortOwner.RunningExes("httpd.exe")); }
         catch { }
         foreach (var exe in liveExes.Distinct(StringComparer.OrdinalIgnoreCase))
         {

@@ -314,10 +314,10 @@ public sealed class PleskManager : IWebHostManager
             };
             using var p = Process.Start(psi);
             if (p == null) return (false, "không chạy được plesk.exe");
-            var stdout = p.StandardOutput.ReadToEnd();
-            var stderr = p.StandardError.ReadToEnd();
-            p.WaitForExit(120_000);
-            var all = (stdout + "\n" + stderr).Trim();
+            var stdout = p.StandardOutput.ReadToEndAsync();
+            var stderr = p.StandardError.ReadToEndAsync();
+            if (!p.WaitForExit(120_000)) { try { p.Kill(true); } catch { } return (false, "plesk.exe quá thời gian chờ (120s)"); }
+            var all = (stdout.Result + "\n" + stderr.Result).Trim();
             AppLog.Debug($"plesk {arguments} -> mã {p.ExitCode}: {Short(all)}", "plesk");
             return (p.ExitCode == 0, all);
         }

@@ -257,9 +257,9 @@ public sealed class CustomHookInstaller : IAppCertInstaller
                     UseShellExecute = false, CreateNoWindow = true
                 };
                 using var p = Process.Start(psi)!;
-                var o = p.StandardOutput.ReadToEnd(); var e = p.StandardError.ReadToEnd();
-                p.WaitForExit(300000);
-                msgs.Add($"lệnh trả mã {p.ExitCode}: " + (o + e).Trim());
+                var o = p.StandardOutput.ReadToEndAsync(); var e = p.StandardError.ReadToEndAsync();
+                if (!p.WaitForExit(300000)) { try { p.Kill(true); } catch { } p.WaitForExit(); }
+                msgs.Add($"lệnh trả mã {p.ExitCode}: " + (o.Result + e.Result).Trim());
                 if (p.ExitCode == 0) applied.Add("lệnh tùy biến");
             }
             return new InstallResult(applied.Count > 0, string.Join("; ", msgs), applied);
@@ -413,7 +413,7 @@ public sealed class FileZillaInstaller : IAppCertInstaller
         if (type != null && !type.Equals("filepath", StringComparison.OrdinalIgnoreCase)) return false;
         if (el.HasElements) return false;
         var current = el.Value.Trim();
-        if (string.Equals(current, path, StringComparison.OrdinalIgnoreCase)) return false;
+        if (string.Equals(current, path, StringComparison.OrdinalIgnoreCase)) return true; // đã trỏ đúng tệp (gia hạn lần sau): vẫn lưu và khởi động lại để nạp chứng chỉ mới
         el.Value = path;
         if (type == null) el.SetAttributeValue("type", "filepath");
         return true;

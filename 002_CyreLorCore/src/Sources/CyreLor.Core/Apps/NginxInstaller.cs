@@ -128,7 +128,7 @@ public sealed class NginxInstaller : IAppCertInstaller
             foreach (Match m in Regex.Matches(text, @"^[ \t]*include[ \t]+""?(?<p>[^"";#\r\n]+)""?[ \t]*;", RegexOptions.IgnoreCase | RegexOptions.Multiline))
             {
                 var p = m.Groups["p"].Value.Trim().Replace('/', '\\');
-                if (!Path.IsPathRooted(p)) p = Path.Combine(inst.Prefix, p);
+                if (!Path.IsPathRooted(p)) p = Path.Combine(Path.GetDirectoryName(inst.ConfigFile) ?? inst.Prefix, p);
                 var dir = Path.GetDirectoryName(p) ?? inst.Prefix;
                 var pattern = Path.GetFileName(p);
                 if (!Directory.Exists(dir)) continue;
@@ -197,9 +197,16 @@ public sealed class NginxInstaller : IAppCertInstaller
                 if (rl.Code == 0)
                     messages.Add("đã nạp lại cấu hình (nginx -s reload)");
                 else if (!string.IsNullOrWhiteSpace(inst.ServiceName))
-                    messages.Add(WebServerCommon.RestartService(inst.ServiceName).Message);
+                {
+                    var (daChay, tin) = WebServerCommon.RestartService(inst.ServiceName);
+                    messages.Add(tin);
+                    if (!daChay) continue;
+                }
                 else
+                {
                     messages.Add("nginx -s reload lỗi: " + rl.Output + " — hãy nạp lại thủ công");
+                    continue;
+                }
 
                 applied.Add(inst.Prefix);
             }

@@ -93,14 +93,14 @@ public static class WebServerCommon
             psi.WorkingDirectory = workDir ?? Path.GetDirectoryName(exe) ?? Environment.CurrentDirectory;
             using var p = Process.Start(psi);
             if (p == null) return (-1, "không chạy được " + exe);
-            var o = p.StandardOutput.ReadToEnd();
-            var e = p.StandardError.ReadToEnd();
+            var o = p.StandardOutput.ReadToEndAsync();
+            var e = p.StandardError.ReadToEndAsync();
             if (!p.WaitForExit(timeoutSec * 1000))
             {
                 try { p.Kill(true); } catch { /* bỏ qua */ }
                 return (-2, "quá thời gian chờ");
             }
-            return (p.ExitCode, (o + "\n" + e).Trim());
+            return (p.ExitCode, (o.Result + "\n" + e.Result).Trim());
         }
         catch (Exception ex) { return (-3, ex.Message); }
     }
@@ -138,7 +138,7 @@ public static class WebServerCommon
             // Thêm chỉ thị ngay trước dòng đóng khối (</VirtualHost>), thụt lề như dòng thứ hai của khối.
             var nl = content.Contains("\r\n") ? "\r\n" : "\n";
             var indent = Regex.Match(content, @"\n(?<i>[ \t]+)\S").Groups["i"].Value;
-            var close = Regex.Match(content, @"^[ \t]*</", RegexOptions.Multiline);
+            var close = Regex.Match(content, @"^[ \t]*</", RegexOptions.Multiline | RegexOptions.RightToLeft);
             var line = indent + directive + " " + v + nl;
             content = close.Success ? content.Insert(close.Index, line) : content.TrimEnd() + nl + line;
             count = 1;

@@ -1485,6 +1485,7 @@ public sealed class AgentEngine : IDisposable
         }
 
         // AutoPurchase — kiểm tra hạn mức trước mỗi lần trừ tiền
+        if (st.RenewNotifiedFor == tag) return;
         var month = DateTime.Today.ToString("yyyy-MM");
         if (_state.Current.RenewMonth != month) { _state.Current.RenewMonth = month; _state.Current.RenewSpentThisMonth = 0; }
         var price = _kho.Lay(d.OrderId)?.Tom?.Price ?? 0L;
@@ -1509,10 +1510,11 @@ public sealed class AgentEngine : IDisposable
             return;
         }
 
+        OrderDetail? neu = null;
         try
         {
             var years = Math.Max(1, d.PeriodMonths / 12);
-            var neu = await _api.RenewOrderAsync(d.OrderId, years,
+            neu = await _api.RenewOrderAsync(d.OrderId, years,
                 st.DcvMethod == "dns" ? "dns" : "http", ct);
             await _api.PayOrderAsync(neu.OrderId, ct);
             _state.Current.RenewSpentThisMonth += price;
@@ -1524,7 +1526,9 @@ public sealed class AgentEngine : IDisposable
         }
         catch (Exception ex)
         {
-            await _telegram.NotifyAsync("Gia hạn tự động thất bại: " + d.Domain, ex.Message, false, ct);
+            // Đơn gia hạn đã tạo (vd. trả tiền lỗi): không tạo thêm đơn ở lần chạy sau.
+            if (neu != null) { st.RenewNotifiedFor = tag; _state.Save(); }
+            await _telegram.NotifyAsync("Gia hạn tự động thất bại: " + d.Domain, (neu != null ? $"Đã tạo đơn gia hạn {neu.OrderId} nhưng chưa thanh toán được: " : "") + ex.Message, false, ct);
             AppLog.Error($"[{d.OrderId}] Gia hạn tự động thất bại", ex, "engine");
         }
     }
@@ -1553,6 +1557,7 @@ public sealed class AgentEngine : IDisposable
         PurchaseRequest req, CancellationToken ct)
     {
         var steps = new List<string>();
+        var orderId = "";
         try
         {
             if (req.Product == null) return (false, "", "Chưa chọn sản phẩm.");
@@ -1579,7 +1584,7 @@ public sealed class AgentEngine : IDisposable
             }
 
             Say($"Đang tạo đơn {req.Product.Name} cho {req.Domain} ({req.PeriodYears} năm)…");
-            var orderId = await _api.CreateOrderAsync(req, ct);
+            orderId = await _api.CreateOrderAsync(req, ct);
             steps.Add("đã tạo đơn " + orderId);
 
             // Thanh toán từ số dư TRƯỚC khi kích hoạt
@@ -1601,7 +1606,7 @@ public sealed class AgentEngine : IDisposable
             {
                 var csrDung = req.Csr.Trim();
                 if (!csrDung.Contains("BEGIN CERTIFICATE REQUEST"))
-                    return (false, "", "CSR bạn dán không đúng định dạng PEM (phải có dòng BEGIN CERTIFICATE REQUEST).");
+                    return (false, orderId, "CSR bạn dán không đúng định dạng PEM (phải có dòng BEGIN CERTIFICATE REQUEST). (đã làm: " + string.Join("; ", steps) + ")");
                 steps.Add("dùng CSR do bạn cung cấp (khóa riêng do bạn giữ)");
                 await _api.ActivateOrderAsync(orderId, csrDung, req, ct);
                 steps.Add("đã gửi kích hoạt tới nhà cung cấp (xác thực " + req.DcvMethod + ")");
@@ -1640,7 +1645,7 @@ public sealed class AgentEngine : IDisposable
         catch (Exception ex)
         {
             AppLog.Error("Mua chứng chỉ thất bại", ex, "engine");
-            return (false, "", ex.Message + (steps.Count > 0 ? " (đã làm: " + string.Join("; ", steps) + ")" : ""));
+            return (false, orderId, ex.Message + (steps.Count > 0 ? " (đã làm: " + string.Join("; ", steps) + ")" : ""));
         }
     }
 
