@@ -611,7 +611,7 @@ public sealed class SettingsForm : Form
                 Ui.Warn("Không thấy CyreLor.Service.exe cạnh ứng dụng.");
                 return;
             }
-            Run("sc.exe", $"create CyreLor binPath= \"{exe}\" start= auto DisplayName= \"SeldaDex Agent\"");
+            Run("sc.exe", $"create CyreLor binPath= \"\\\"{exe}\\\"\" start= auto DisplayName= \"SeldaDex Agent\"");
             Run("sc.exe", "description CyreLor \"Tu dong quan ly, cap lai va cai dat chung chi SSL tu SeldaDex.com\"");
             Run("sc.exe", "failure CyreLor reset= 86400 actions= restart/60000/restart/60000/restart/60000");
             Run("sc.exe", "start CyreLor");

@@ -101,7 +101,7 @@ public sealed class ThanhHanDung : Panel
             g.DrawLine(pen, homNayX, y - em * 0.6f, homNayX, y + cao + em * 0.5f);
         using (var bt = new SolidBrush(Color.FromArgb(198, 40, 40)))
         using (var sf = new StringFormat { Alignment = StringAlignment.Center })
-            g.DrawString("hôm nay", Font, bt, Math.Clamp(homNayX, x0 + em * 2, x0 + rong - em * 2),
+            g.DrawString("hôm nay", Font, bt, Math.Clamp(homNayX, x0 + em * 2, Math.Max(x0 + em * 2, x0 + rong - em * 2)),
                 y + cao + em * 0.5f, sf);
 
         using (var bc = new SolidBrush(SystemColors.GrayText))

@@ -471,10 +471,7 @@ public sealed class MainForm : Form
     /// <summary>Đơn muốn thao tác: mục đã chọn, bằng không thì dòng hiện tại.</summary>
     private List<AgentItem> SelectedItems()
     {
-        var list = _grid.Rows.Cast<DataGridViewRow>()
-            .Select(r => r.DataBoundItem as Row)
-            .Where(r => r != null && r.Chon)
-            .Select(r => r!.Item).ToList();
+        var list = _engine.Items.Where(i => _daChon.Contains(i.OrderId)).ToList(); // cả đơn đã đánh dấu nhưng đang bị lọc ẩn
         if (list.Count > 0)
         {
             return list; // đã đánh dấu thì cứ thao tác trên ĐÚNG các đơn đó bất kể dòng đang đứng là ai

@@ -12,6 +12,7 @@ public sealed class PurchaseForm : Form
     private readonly AgentEngine _engine;
     private readonly ConfigStore _cfg;
     private readonly ComboBox _product, _period, _dcv, _emailXacThuc;
+    private int _lanHoiGia;
     private readonly TextBox _domain, _san;
     private readonly TextBox _org, _orgTax, _orgDiv, _orgPhone, _orgAddr, _orgCity, _orgRegion, _orgPostal;
     private readonly TextBox _first, _last, _email, _phone, _city, _region, _address, _postal, _csrRieng;
@@ -91,7 +92,7 @@ public sealed class PurchaseForm : Form
         _product.SelectedIndexChanged += (_, _) => { FillPeriods(); _ = QuotePriceAsync(); };
         _domain.TextChanged += (_, _) => FillDcvChoices(IsWildcardOrder());
         _period.SelectedIndexChanged += (_, _) => _ = QuotePriceAsync();
-        _san.TextChanged += (_, _) => _ = QuotePriceAsync();
+        _san.TextChanged += (_, _) => { FillDcvChoices(IsWildcardOrder()); _ = QuotePriceAsync(); };
 
         _buy = Ui.MakeButton("Mua và kích hoạt", async (_, _) => await BuyAsync(), primary: true);
 
@@ -337,12 +338,14 @@ public sealed class PurchaseForm : Form
         if (product is null || _period.SelectedIndex < 0 || _period.SelectedIndex >= product.Periods.Count) return;
         var period = product.Periods[_period.SelectedIndex].Period;
         var san = Math.Max(0, SanList().Count + 1 - Math.Max(1, product.SanIncluded));
+        var lan = ++_lanHoiGia;
         try
         {
             var (amount, text) = await _engine.Api.GetPriceAsync(product.Id, period, san, 0, 1);
+            if (lan != _lanHoiGia) return;   // đã có lần hỏi mới hơn
             _price.Text = string.IsNullOrWhiteSpace(text) ? $"{amount:N0}đ" : text;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (lan == _lanHoiGia)
         {
             _price.Text = "không lấy được giá (" + ex.Message + ")";
         }

@@ -30,6 +30,7 @@ public sealed class DebugForm : Form
 
     // Phần dưới: chat + đề xuất.
     private readonly RichTextBox _chat;
+    private Font? _chuDam;   // tên người nhắn: một font cho mọi tin
     private readonly TextBox _nhap;
     private readonly ListView _deXuat;
     private readonly Button _chay, _tuChoi;
@@ -181,7 +182,7 @@ public sealed class DebugForm : Form
 
         _hen = new System.Windows.Forms.Timer { Interval = 5000 };
         _hen.Tick += async (_, _) => await PollAsync();
-        FormClosed += (_, _) => _hen.Dispose();
+        FormClosed += (_, _) => { _hen.Dispose(); _chuDam?.Dispose(); };
 
         CapNhatNut();
     }
@@ -441,7 +442,7 @@ public sealed class DebugForm : Form
         if (string.IsNullOrWhiteSpace(noiDung)) return;
         if (InvokeRequired) { BeginInvoke(() => Them(ai, noiDung)); return; }
         _chat.SelectionStart = _chat.TextLength;
-        _chat.SelectionFont = new Font(Font, FontStyle.Bold);
+        _chat.SelectionFont = _chuDam ??= new Font(Font, FontStyle.Bold);
         _chat.SelectionColor = ai switch
         {
             "Trợ lý" => Color.FromArgb(8, 124, 43),

@@ -164,7 +164,7 @@ public sealed class BangTrinhBay : Panel
         };
         if (dam) t.Font = new Font(t.Font, FontStyle.Bold);
 
-        var coIcon = !ReferenceEquals(FontIcon(), SystemFonts.DefaultFont);
+        var coIcon = ReferenceEquals(FontIcon(), _fontIcon);
         var sz = Font.Height + 10;
         var nut = new Button
         {

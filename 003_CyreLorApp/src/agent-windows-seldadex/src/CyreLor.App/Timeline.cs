@@ -27,6 +27,7 @@ public sealed class MocThoiGian
 public sealed class DongThoiGian : Panel
 {
     private readonly FlowLayoutPanel _khung;
+    private Font? _chuDam;   // dùng chung cho tiêu đề mọi thẻ: không tạo font mới mỗi lần vẽ lại
 
     public DongThoiGian()
     {
@@ -46,6 +47,7 @@ public sealed class DongThoiGian : Panel
         };
         Controls.Add(_khung);
         Resize += (_, _) => DatBeNgang();
+        Disposed += (_, _) => _chuDam?.Dispose();
     }
 
     public void Dat(IEnumerable<MocThoiGian> moc)
@@ -101,7 +103,7 @@ public sealed class DongThoiGian : Panel
         {
             Text = m.TieuDe,
             AutoSize = true,
-            Font = new Font(Font, m.Loai is 1 or 3 ? FontStyle.Bold : FontStyle.Regular),
+            Font = m.Loai is 1 or 3 ? _chuDam ??= new Font(Font, FontStyle.Bold) : Font,
             Location = new Point(10, 4),
         };
         var moTaGio = new Label

@@ -211,7 +211,7 @@ public sealed class KiemTraCaiDatForm : Form
                           $"đơn có {Ngan(vanTayDon)} (hết hạn {hanDon:dd/MM/yyyy}).");
                 bao.AppendLine();
             }
-            _ketqua.Text = bao.ToString().Replace("\n", Environment.NewLine);
+            _ketqua.Text = bao.ToString().Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
             _tomtat.Text = $"{dat}/{dsHost.Count} điểm kiểm tra đạt · cổng {cong} · lúc {DateTime.Now:HH:mm:ss}";
             CyreLor.Core.AppLog.Info($"[{_item.OrderId}] Kiểm tra cài đặt {host}:{cong} — {dat}/{dsHost.Count} đạt.", "ui");
         }
