@@ -39,6 +39,15 @@ public sealed class TelegramNotifier
         return await SendToAsync(tg.ChatId, text, ct);
     }
 
+    /// <summary>Cắt còn <paramref name="n"/> ký tự mà không tách đôi thực thể (&amp;lt;) hay cặp surrogate (emoji).</summary>
+    private static string Cat(string s, int n)
+    {
+        if (char.IsLowSurrogate(s[n])) n--;
+        var amp = s.LastIndexOf('&', n - 1, Math.Min(n, 10));
+        if (amp >= 0 && s.IndexOf(';', amp, n - amp) < 0) n = amp;
+        return s.Substring(0, n);
+    }
+
     private static string Esc(string s) => s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
 
     /// <summary>Gửi một tin (HTML) tới chat bất kỳ.</summary>
@@ -48,7 +57,7 @@ public sealed class TelegramNotifier
         {
             await GoiAsync("sendMessage", new Dictionary<string, string>
             {
-                ["chat_id"] = chatId, ["text"] = html.Length > 4000 ? html.Substring(0, 4000) : html, ["parse_mode"] = "HTML",
+                ["chat_id"] = chatId, ["text"] = html.Length > 4000 ? Cat(html, 4000) : html, ["parse_mode"] = "HTML",
                 ["disable_web_page_preview"] = "true",
             }, ct);
             return true;

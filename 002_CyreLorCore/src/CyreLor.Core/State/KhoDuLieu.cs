@@ -36,16 +36,20 @@ public sealed class KhoDuLieu : IDisposable
 
     private T? Doc<T>(string file) where T : class
     {
-        try { return File.Exists(file) ? JsonSerializer.Deserialize<T>(File.ReadAllText(file, Encoding.UTF8), Opts) : null; }
-        catch (Exception ex) { AppLog.Debug($"Bỏ qua tệp đệm hỏng {file}: {ex.Message}", "cache"); return null; }
+        for (int lan = 1; ; lan++)
+        {
+            try { return File.Exists(file) ? JsonSerializer.Deserialize<T>(File.ReadAllText(file, Encoding.UTF8), Opts) : null; }
+            catch (IOException) when (lan < 10) { Thread.Sleep(50); }   // giao diện/dịch vụ kia đang ghi tệp này
+            catch (Exception ex) { AppLog.Debug($"Bỏ qua tệp đệm hỏng {file}: {ex.Message}", "cache"); return null; }
+        }
     }
 
     private static void Ghi(string file, object value)
     {
         var tmp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
         File.WriteAllText(tmp, JsonSerializer.Serialize(value, Opts), Encoding.UTF8);
-        File.Copy(tmp, file, overwrite: true);
-        File.Delete(tmp);
+        try { File.Copy(tmp, file, overwrite: true); }
+        finally { File.Delete(tmp); }
     }
 
     private void SuaChung(Action<Chung> sua)

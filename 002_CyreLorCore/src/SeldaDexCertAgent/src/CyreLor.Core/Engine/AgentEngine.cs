@@ -179,7 +179,7 @@ public sealed class AgentEngine : IDisposable
                     }
                 }
             }
-            _kho.GhiThuTu(_items.Select(i => i.OrderId));
+            lock (_khoaItems) _kho.GhiThuTu(_items.Select(i => i.OrderId).ToList());
             Say($"Đã tải thêm {darThem} đơn (đang có {_items.Count}/{TongDonMayChu}).");
             ItemsChanged?.Invoke();
             return darThem;
@@ -405,7 +405,7 @@ public sealed class AgentEngine : IDisposable
                     items.Add(it2);
                 }
             }
-            _items = items;
+            lock (_khoaItems) _items = items;
             DaNapTuCache = false;
             DonVuaDoi = canDoi;
             DonChuaCoChiTiet = chuaCo;
@@ -944,7 +944,7 @@ public sealed class AgentEngine : IDisposable
                         if (_cfg.Current.Cert.AutoInstall)
                         {
                             var ir = await InstallCoreAsync(orderId, ct);
-                            return new InstallResult(true, "Đã cấp lại và cài luôn. " + ir.Message, ir.Sites);
+                            return new InstallResult(ir.Success, (ir.Success ? "Đã cấp lại và cài luôn. " : "Đã cấp lại nhưng chưa cài được. ") + ir.Message, ir.Sites);
                         }
                     }
                 }
