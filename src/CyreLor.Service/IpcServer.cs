@@ -64,7 +64,7 @@ public sealed class IpcServer
         security.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
             PipeAccessRights.FullControl, AccessControlType.Allow));
-        return NamedPipeServerStreamAcl.Create("CyreLor.Ipc", PipeDirection.InOut, 4,
+        return NamedPipeServerStreamAcl.Create(AppPaths.PipeName, PipeDirection.InOut, 4,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
     }
 
@@ -96,7 +96,7 @@ public sealed class IpcServer
             switch (req.Command.ToUpperInvariant())
             {
                 case "PING":
-                    return new IpcResponse(true, $"Dịch vụ đang chạy");
+                    return new IpcResponse(true, "Dịch vụ đang chạy");
                 case "STATUS":
                 {
                     var s = _state.Current;

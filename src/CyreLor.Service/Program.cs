@@ -17,7 +17,7 @@ internal class Program
         var builder = Host.CreateApplicationBuilder(args);
         builder.Services.AddHostedService<Worker>();
         if (!console)
-            builder.Services.AddWindowsService(o => o.ServiceName = "CyreLor");
+            builder.Services.AddWindowsService(o => o.ServiceName = AppPaths.ServiceName);
 
         var host = builder.Build();
         await host.RunAsync();

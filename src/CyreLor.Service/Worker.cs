@@ -18,7 +18,7 @@ public sealed class Worker : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         AppPaths.EnsureDirectories();
-        AppLog.Info($"Dịch vụ {"SeldaDex Agent"} khởi động (máy {Environment.MachineName}).", "service");
+        AppLog.Info($"Dịch vụ {AppPaths.ProductName} khởi động (máy {Environment.MachineName}).", "service");
 
         _cfg.NhapPinTuTep();
         _engine = new AgentEngine(_cfg, _state);
