@@ -8,7 +8,7 @@ namespace CyreLor.Core.Apps;
 /// về sau là SSL-VPN). Mỗi cái tự dò xem máy có cần không (Detect) và tự cấu
 /// hình (Install), chạy SAU khi cert đã import xong — đăng ký thêm các sản
 /// phẩm mới chỉ cần viết 1 lớp mới implement interface này rồi đăng ký vào
-/// <see cref="AppCertInstallers.All"/>, không đụng code cũ.
+/// <see cref="AppInstallers.CreateDefault"/>, không đụng code cũ.
 /// </summary>
 public interface IAppCertInstaller
 {

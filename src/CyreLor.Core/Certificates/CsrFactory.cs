@@ -57,7 +57,7 @@ public static class CsrFactory
         return new CsrResult(commonName, csrPem, keyPem, keyFile);
     }
 
-    /// <summary>Dò khóa riêng còn trong kho khớp cert (#39). Null = không tìm thấy.</summary>
+    /// <summary>Dò khóa riêng còn trong kho khớp cert. Null = không tìm thấy.</summary>
     public static string? FindKeyForCertificate(string crtPem)
     {
         try
@@ -114,7 +114,7 @@ public static class CsrFactory
         return certEc?.ExportSubjectPublicKeyInfo();
     }
 
-    /// <summary>Tìm file khóa (*.key.pem) trong Keys khớp chứng chỉ (#42: tái dùng khóa sau FIX-CERT-DEPLOY).</summary>
+    /// <summary>Tìm file khóa (*.key.pem) trong Keys khớp chứng chỉ (tái dùng khóa khi cài lại).</summary>
     public static string? FindKeyFileForCertificate(string crtPem)
     {
         try
@@ -134,7 +134,7 @@ public static class CsrFactory
         return null;
     }
 
-    /// <summary>Dọn file khóa riêng quá <paramref name="keepDays"/> ngày (#42: auto xoá khóa cũ để lộ lọt 0).</summary>
+    /// <summary>Dọn file khóa riêng quá <paramref name="keepDays"/> ngày (khóa cũ không nằm lại trên đĩa).</summary>
     public static void CleanupKeys(int keepDays)
     {
         try
@@ -161,7 +161,7 @@ public static class CsrFactory
 
     private static string Escape(string s) => s.Replace(",", "\\,").Replace("=", "\\=").Trim();
 
-    /// <summary>Giải tên miền thành tên file an toàn (* → wildcard) (#57).</summary>
+    /// <summary>Giải tên miền thành tên file an toàn (* → wildcard).</summary>
     public static string SafeName(string domain)
     {
         var s = domain.Replace("*", "wildcard").Trim().ToLowerInvariant();

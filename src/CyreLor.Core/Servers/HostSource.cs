@@ -11,10 +11,10 @@ public enum HostSource
 }
 
 /// <summary>
-/// Tầng đọc/ghi DUY NHẤT giữa code của agent và Web Host thật. Tất cả code khác (Monitoring/Renewals/
-/// Reissue...) chỉ biết interface này, không biết đang chạy IIS trần hay Plesk hay Nginx/Apache thuần.
+/// Tầng đọc/ghi DUY NHẤT giữa code của agent và Web Host thật. Tất cả code khác (quét, gia hạn,
+/// cấp lại...) chỉ biết interface này, không biết đang chạy IIS trần hay Plesk hay Nginx/Apache thuần.
 /// Để thêm Web Host mới (Nginx, Apache, DirectAdmin...) cho người mua về tự cắm: chỉ cần viết một class
-/// mới implement <see cref="IWebHostManager"/> và đăng ký vào <see cref="WebHostManagers"/> — không cần
+/// mới implement <see cref="IWebHostManager"/> và thêm vào danh sách Web Host của <see cref="Engine.AgentEngine"/> — không cần
 /// đụng đến code nghiệp vụ ở trên.
 /// </summary>
 public interface IWebHostManager
@@ -23,7 +23,7 @@ public interface IWebHostManager
     /// <summary>Có đúng loại hosting này đang chạy trên máy hiện tại không (ví dụ có xcopy.exe/csadmin.dll của Plesk).</summary>
     bool IsAvailable { get; }
     List<WebSiteInfo> ListSites();
-    /// <summary>Thư mục ghi file xác thực DCV cho một domain (use_filevalue, bước 2.1.d/2.2.d — ghi trước khi thanh toán).</summary>
+    /// <summary>Thư mục ghi file xác thực DCV cho một domain (use_filevalue — ghi trước khi thanh toán).</summary>
     string? ResolveWebRoot(string domain);
     /// <summary>Nhập đủ và bind cert theo đúng loại Web Host; chỉ Plesk mới bridge Nginx/Apache.</summary>
     InstallResult InstallCertificate(string domain, CertInstallRequest request);
