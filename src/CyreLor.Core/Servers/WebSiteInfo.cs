@@ -1,8 +1,3 @@
-using System.Security.Principal;
-using Microsoft.Win32;
-using CyreLor.Core.Certificates;
-using CyreLor.Core.Config;
-
 namespace CyreLor.Core.Servers;
 
 public sealed class WebSiteInfo
