@@ -93,23 +93,23 @@ public sealed class SeldaDexApi : IDisposable
     /// Trả về kết quả <paramref name="lay"/> nhưng nhớ trong bộ nhớ trong <paramref name="giay"/> giây.
     /// Nhiều trang xem cùng một đơn (chi tiết, DCV, SAN, bản cấp) cùng gọi lúc mở.
     /// </summary>
-    private readonly Dictionary<string, (DateTime het, object gia)> _nhotam = new();
+    private readonly Dictionary<string, (DateTime het, object gia)> _nhoTam = new();
     private readonly object _khoaNho = new();
     private async Task<T> NhoTamAsync<T>(string khoa, int giay, Func<Task<T>> lay)
     {
         if (giay <= 0) return await lay();
         lock (_khoaNho)
         {
-            if (_nhotam.TryGetValue(khoa, out var x) && x.het > DateTime.UtcNow && x.gia is T cu)
+            if (_nhoTam.TryGetValue(khoa, out var x) && x.het > DateTime.UtcNow && x.gia is T cu)
                 return cu;
         }
         var kq = await lay();
         lock (_khoaNho)
         {
-            _nhotam[khoa] = (DateTime.UtcNow.AddSeconds(giay), kq!);
-            if (_nhotam.Count > 400)
-                foreach (var k in _nhotam.Where(x => x.Value.het <= DateTime.UtcNow).Select(x => x.Key).ToList())
-                    _nhotam.Remove(k);
+            _nhoTam[khoa] = (DateTime.UtcNow.AddSeconds(giay), kq!);
+            if (_nhoTam.Count > 400)
+                foreach (var k in _nhoTam.Where(x => x.Value.het <= DateTime.UtcNow).Select(x => x.Key).ToList())
+                    _nhoTam.Remove(k);
         }
         return kq;
     }
@@ -122,11 +122,11 @@ public sealed class SeldaDexApi : IDisposable
     {
         lock (_khoaNho)
         {
-            if (string.IsNullOrWhiteSpace(orderId)) { _nhotam.Clear(); return; }
-            foreach (var k in _nhotam.Keys.Where(k => k.Contains(orderId, StringComparison.OrdinalIgnoreCase)).ToList())
-                _nhotam.Remove(k);
-            foreach (var k in _nhotam.Keys.Where(k => k.StartsWith("orders|", StringComparison.Ordinal)).ToList())
-                _nhotam.Remove(k);
+            if (string.IsNullOrWhiteSpace(orderId)) { _nhoTam.Clear(); return; }
+            foreach (var k in _nhoTam.Keys.Where(k => k.Contains(orderId, StringComparison.OrdinalIgnoreCase)).ToList())
+                _nhoTam.Remove(k);
+            foreach (var k in _nhoTam.Keys.Where(k => k.StartsWith("orders|", StringComparison.Ordinal)).ToList())
+                _nhoTam.Remove(k);
         }
     }
 
@@ -851,8 +851,8 @@ public sealed class SeldaDexApi : IDisposable
         var id = Str(d, "order_id");
         if (string.IsNullOrWhiteSpace(id))
         {
-            int num = Int(d, "order");
-            if (num > 0) id = "M0" + num;
+            int soDon = Int(d, "order");
+            if (soDon > 0) id = "M0" + soDon;
         }
         // Có thể trả về mảng orders.
         if (string.IsNullOrWhiteSpace(id) && d.TryGetProperty("orders", out var arr) && arr.ValueKind == JsonValueKind.Array)

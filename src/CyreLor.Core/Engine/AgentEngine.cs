@@ -150,7 +150,7 @@ public sealed class AgentEngine : IDisposable
         try
         {
             var sites = ListLocalHosts();
-            int darThem = 0;
+            int daThem = 0;
             for (int n = 0; n < Math.Max(1, soTrang) && TrangDaTai < TongSoTrang; n++)
             {
                 ct.ThrowIfCancellationRequested();
@@ -162,11 +162,11 @@ public sealed class AgentEngine : IDisposable
                 ds = LocDonQuanLy(ds);
                 lock (_khoaItems)
                 {
-                    var datCo = new HashSet<string>(_items.Select(x => x.OrderId), StringComparer.OrdinalIgnoreCase);
+                    var daCo = new HashSet<string>(_items.Select(x => x.OrderId), StringComparer.OrdinalIgnoreCase);
                     foreach (var o in ds)
                     {
                         _kho.GhiTom(o);
-                        if (datCo.Contains(o.OrderId)) continue;
+                        if (daCo.Contains(o.OrderId)) continue;
                         var st = _state.Current.Get(o.OrderId);
                         st.Domain = o.Domain;
                         st.Customer = o.Customer;
@@ -175,14 +175,14 @@ public sealed class AgentEngine : IDisposable
                         var donDaNho = _kho.Lay(o.OrderId);
                         if (donDaNho?.ChiTiet != null) FillFromDetail(it, donDaNho.ChiTiet, false);
                         _items.Add(it);
-                        darThem++;
+                        daThem++;
                     }
                 }
             }
             lock (_khoaItems) _kho.GhiThuTu(_items.Select(i => i.OrderId).ToList());
-            Say($"Đã tải thêm {darThem} đơn (đang có {_items.Count}/{TongDonMayChu}).");
+            Say($"Đã tải thêm {daThem} đơn (đang có {_items.Count}/{TongDonMayChu}).");
             ItemsChanged?.Invoke();
-            return darThem;
+            return daThem;
         }
         finally { _busy.Release(); }
     }
@@ -201,25 +201,25 @@ public sealed class AgentEngine : IDisposable
             var ds = page.DanhSach.Where(o => o.Status is not ("cancelled" or "rejected" or "refunded")).ToList();
             ds = LocDonQuanLy(ds);
             var sites = ListLocalHosts();
-            int darThem = 0;
+            int daThem = 0;
             lock (_khoaItems)
             {
-                var datCo = new HashSet<string>(_items.Select(x => x.OrderId), StringComparer.OrdinalIgnoreCase);
+                var daCo = new HashSet<string>(_items.Select(x => x.OrderId), StringComparer.OrdinalIgnoreCase);
                 foreach (var o in ds)
                 {
                     _kho.GhiTom(o);
-                    if (datCo.Contains(o.OrderId)) continue;
+                    if (daCo.Contains(o.OrderId)) continue;
                     var st = _state.Current.Get(o.OrderId);
                     st.Domain = o.Domain;
                     st.Customer = o.Customer;
                     var it = TaoItem(o, st);
                     it.OnThisServer = ServesAny(sites, new List<string> { o.Domain });
                     _items.Add(it);
-                    darThem++;
+                    daThem++;
                 }
             }
-            if (darThem > 0) { Say($"Tìm trên máy chủ \"{tuKhoa}\": thêm {darThem} đơn vào danh sách."); ItemsChanged?.Invoke(); }
-            return darThem;
+            if (daThem > 0) { Say($"Tìm trên máy chủ \"{tuKhoa}\": thêm {daThem} đơn vào danh sách."); ItemsChanged?.Invoke(); }
+            return daThem;
         }
         finally { _busy.Release(); }
     }
@@ -290,7 +290,7 @@ public sealed class AgentEngine : IDisposable
         var xongViec = new ManualResetEventSlim(false);
         var thread = new Thread(() =>
         {
-            using var mutex = new System.Threading.Mutex(false, @"Global\CyreLor.Work", out _);
+            using var mutex = new Mutex(false, @"Global\CyreLor.Work", out _);
             bool got;
             try { got = mutex.WaitOne(TimeSpan.FromSeconds(waitSeconds)); }
             catch (AbandonedMutexException) { got = true; } // tiến trình trước chết giữa chừng — vẫn nhận
@@ -396,10 +396,10 @@ public sealed class AgentEngine : IDisposable
             // Còn trang chưa tải: giữ lại các đơn đã nhớ không nằm trong trang vừa tải (không gọi API).
             if (ConDonChuaTai)
             {
-                var datCo = new HashSet<string>(items.Select(i => i.OrderId), StringComparer.OrdinalIgnoreCase);
+                var daCo = new HashSet<string>(items.Select(i => i.OrderId), StringComparer.OrdinalIgnoreCase);
                 foreach (var don in _kho.LayTatCa())
                 {
-                    if (don.Tom == null || datCo.Contains(don.Tom.OrderId)) continue;
+                    if (don.Tom == null || daCo.Contains(don.Tom.OrderId)) continue;
                     var it2 = TaoItem(don.Tom, _state.Current.Get(don.Tom.OrderId));
                     if (don.ChiTiet != null) FillFromDetail(it2, don.ChiTiet, false);
                     items.Add(it2);
@@ -425,7 +425,7 @@ public sealed class AgentEngine : IDisposable
     }
 
     // ------------------------------------------------------------------
-    // Tầng 2 — lọc danh sách
+    // Lọc danh sách
     // ------------------------------------------------------------------
 
     /// <summary>Lọc danh sách đơn lại theo cấu hình quản lý (Cấu hình → Quản lý đơn, mặc định QuanLy.CheDo == TatCa).</summary>
@@ -505,9 +505,8 @@ public sealed class AgentEngine : IDisposable
         AgentItem it;
         lock (_khoaItems)
         {
-            var trongDs = _items.FirstOrDefault(i => i.OrderId.Equals(orderId, StringComparison.OrdinalIgnoreCase));
-            if (trongDs == null) { trongDs = new AgentItem { OrderId = orderId }; }
-            it = trongDs;
+            it = _items.FirstOrDefault(i => i.OrderId.Equals(orderId, StringComparison.OrdinalIgnoreCase))
+                ?? new AgentItem { OrderId = orderId };
             FillFromDetail(it, d);
             _kho.GhiChiTiet(orderId, d, _kho.Lay(orderId)?.Tom);
             if (!_items.Contains(it)) _items.Add(it);
@@ -592,16 +591,16 @@ public sealed class AgentEngine : IDisposable
         where = string.Join(", ", khopSite.Select(s => $"{s.Source}:{s.Name}"));
 
         // Có site khớp tên miền đang gắn đúng vân tay của đơn → đã cài.
-        var codeVanTay = khopSite.Where(s => !string.IsNullOrWhiteSpace(s.CertThumbprint)).ToList();
-        if (codeVanTay.Any(s => s.CertThumbprint.Equals(orderThumb, StringComparison.OrdinalIgnoreCase)))
+        var coVanTay = khopSite.Where(s => !string.IsNullOrWhiteSpace(s.CertThumbprint)).ToList();
+        if (coVanTay.Any(s => s.CertThumbprint.Equals(orderThumb, StringComparison.OrdinalIgnoreCase)))
         {
             thumb = orderThumb; notAfter = cert?.NotAfter;
             return InstallState.Installed;
         }
-        if (codeVanTay.Count > 0)
+        if (coVanTay.Count > 0)
         {
-            var certSite = CertTools.FindInStore(codeVanTay[0].CertThumbprint);
-            thumb = codeVanTay[0].CertThumbprint; notAfter = certSite?.NotAfter;
+            var certSite = CertTools.FindInStore(coVanTay[0].CertThumbprint);
+            thumb = coVanTay[0].CertThumbprint; notAfter = certSite?.NotAfter;
             return InstallState.Outdated;
         }
         // Site chưa gán vân tay nào: chứng chỉ đã có trong kho máy.
@@ -663,10 +662,10 @@ public sealed class AgentEngine : IDisposable
             List<PortListener> owners = new();
             try { owners = PortOwner.Listeners(443); }
             catch (Exception ex) { AppLog.Warn("Không đọc được cổng 443: " + ex.Message, "engine"); }
-            var over = owners.Count == 0 ? "Không có tiến trình nào nghe cổng 443."
+            var thongTinCong = owners.Count == 0 ? "Không có tiến trình nào nghe cổng 443."
                 : "Cổng 443 do " + string.Join(" + ", owners.Select(o => o.Describe())) + " giữ.";
-            messages.Add(over);
-            AppLog.Info($"[{orderId}] {over}", "engine");
+            messages.Add(thongTinCong);
+            AppLog.Info($"[{orderId}] {thongTinCong}", "engine");
 
             if (_plesk.IsAvailable)
             {
@@ -702,13 +701,13 @@ public sealed class AgentEngine : IDisposable
                 || (k == PortOwnerKind.Nginx && targets.Any(t => t.StartsWith("nginx", StringComparison.OrdinalIgnoreCase))));
             if (ownerSet.Count > 0 && !daPhuCong)
             {
-                var la = owners.Where(o => o.Kind == PortOwnerKind.Other).Select(o => o.Describe()).ToList();
-                if (la.Count == 0)
+                var chuNhanKhac = owners.Where(o => o.Kind == PortOwnerKind.Other).Select(o => o.Describe()).ToList();
+                if (chuNhanKhac.Count == 0)
                     messages.Add("CẢNH BÁO: chứng chỉ đã cài vào "
                         + (targets.Count > 0 ? string.Join(", ", targets) : "kho máy")
                         + $" nhưng cổng 443 lại do {string.Join(" + ", owners.Select(o => o.Describe()))} phục vụ — khách truy cập vẫn thấy chứng chỉ cũ. Kiểm tra cấu hình phần mềm đó.");
                 else
-                    messages.Add($"CẢNH BÁO: cổng 443 do {string.Join(", ", la)} giữ — app chưa hỗ trợ cài tự động cho phần mềm này (proxy/ứng dụng khác); hãy dùng mục Xuất tệp (hook) hoặc cài tay.");
+                    messages.Add($"CẢNH BÁO: cổng 443 do {string.Join(", ", chuNhanKhac)} giữ — app chưa hỗ trợ cài tự động cho phần mềm này (proxy/ứng dụng khác); hãy dùng mục Xuất tệp (hook) hoặc cài tay.");
                 AppLog.Warn($"[{orderId}] {messages.Last()}", "engine");
             }
 
@@ -723,7 +722,7 @@ public sealed class AgentEngine : IDisposable
             // Bảo đảm có root CA đi kèm app cho chứng chỉ này.
             if (_cfg.Current.RootCa.AutoInstallBundledRoots)
             {
-                using var leaf = System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPem(d.Crt);
+                using var leaf = X509Certificate2.CreateFromPem(d.Crt);
                 var (okRoot, msgRoot) = RootCaManager.EnsureBundledRoots(leaf);
                 if (okRoot) messages.Add("Root: " + msgRoot);
                 else AppLog.Info("Kiểm tra root: " + msgRoot, "rootca");
@@ -732,12 +731,12 @@ public sealed class AgentEngine : IDisposable
             // Chuỗi tương thích cho máy cũ.
             if (_cfg.Current.RootCa.PreferLegacyChain)
             {
-                using var leaf = System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPem(d.Crt);
+                using var leaf = X509Certificate2.CreateFromPem(d.Crt);
                 var (_, logChain) = RootCaManager.PreferLegacyChain(leaf, true);
                 messages.Add("Chuỗi tin cậy: " + logChain);
 
-                var (needsRestart, khongDoi, logCompat) = CompatChain.Apply(leaf, d.AllDomains.Take(5), _cfg.Current.RootCa.CompatDisableAutoUpdate);
-                if (needsRestart || !khongDoi) messages.Add("Chuỗi tương thích: " + logCompat);
+                var (needsRestart, apDuoc, logCompat) = CompatChain.Apply(leaf, d.AllDomains.Take(5), _cfg.Current.RootCa.CompatDisableAutoUpdate);
+                if (needsRestart || !apDuoc) messages.Add("Chuỗi tương thích: " + logCompat);
                 else AppLog.Info("Chuỗi tương thích: " + logCompat, "rootca");
                 if (needsRestart)
                     await _telegram.NotifyAsync(
@@ -782,8 +781,8 @@ public sealed class AgentEngine : IDisposable
         // Chỉ gán SMTP khi chứng chỉ bao trùm đủ tên; nếu không, giữ chứng chỉ SMTP cũ để không gãy luồng thư.
         if (services.Any(s => s.Equals("SMTP", StringComparison.OrdinalIgnoreCase)) && ex.SmtpOnlyIfCovered)
         {
-            var (da, thieu) = _exchange.CheckCoverage(req.Domains);
-            if (!da)
+            var (duTen, thieu) = _exchange.CheckCoverage(req.Domains);
+            if (!duTen)
             {
                 services.RemoveAll(s => s.Equals("SMTP", StringComparison.OrdinalIgnoreCase));
                 messages.Add($"Exchange: bỏ bật SMTP vì chứng chỉ thiếu tên {string.Join(", ", thieu.Take(5))}{(thieu.Count > 5 ? "…" : "")} (giữ chứng chỉ SMTP cũ để không gãy luồng thư).");
@@ -937,8 +936,8 @@ public sealed class AgentEngine : IDisposable
                 if (!string.IsNullOrWhiteSpace(stApi.Crt) || stApi.Status == "active")
                 {
                     _api.XoaNhoTam(orderId);
-                    var ban2 = await _api.GetOrderDetailsAsync(orderId, ct);
-                    if (!ban2.ReissuePending)
+                    var moi = await _api.GetOrderDetailsAsync(orderId, ct);
+                    if (!moi.ReissuePending)
                     {
                         Say($"[{orderId}] Nhà cung cấp đã cấp ngay chứng chỉ mới.");
                         if (_cfg.Current.Cert.AutoInstall)
@@ -949,7 +948,7 @@ public sealed class AgentEngine : IDisposable
                     }
                 }
             }
-            catch (Exception exC) { AppLog.Debug($"[{orderId}] Hỏi trạng thái sau cấp lại: {exC.Message}", "engine"); }
+            catch (Exception ex) { AppLog.Debug($"[{orderId}] Hỏi trạng thái sau cấp lại: {ex.Message}", "engine"); }
             return new InstallResult(true, "Đã gửi yêu cầu cấp lại. " + dcv.Message, new() { method });
         }
         catch (Exception ex)
@@ -1027,20 +1026,20 @@ public sealed class AgentEngine : IDisposable
     private static string GiaiThichThieuDcv(OrderDetail d, OrderState st)
     {
         var b = new System.Text.StringBuilder();
-        var mPhai = !string.IsNullOrWhiteSpace(d.DcvMethod) ? d.DcvMethod : st.DcvMethod;
-        var chinh = DcvCalculator.IsWildcard(d.AllDomains.ToList());
+        var phuongThuc = !string.IsNullOrWhiteSpace(d.DcvMethod) ? d.DcvMethod : st.DcvMethod;
+        var laWildcard = DcvCalculator.IsWildcard(d.AllDomains.ToList());
         b.Append("Chưa có giá trị xác thực cho ").Append(d.Domain).Append('.').Append('\n');
         b.Append("Đơn ").Append(d.OrderId).Append(" · ").Append(d.Product?.Name ?? "")
          .Append(" · trạng thái ").Append(string.IsNullOrWhiteSpace(d.StatusDescription)
             ? d.Status : d.Status + " — " + d.StatusDescription).Append('\n');
-        b.Append("Phương thức đang đặt: ").Append(string.IsNullOrWhiteSpace(mPhai) ? "(chưa rõ)" : mPhai);
+        b.Append("Phương thức đang đặt: ").Append(string.IsNullOrWhiteSpace(phuongThuc) ? "(chưa rõ)" : phuongThuc);
         if (!string.IsNullOrWhiteSpace(d.ApproverEmail)) b.Append(" · email duyệt: ").Append(d.ApproverEmail);
         b.Append('\n');
         // Giải thích lý do
-        if (chinh && (mPhai == "http" || mPhai == "https"))
+        if (laWildcard && (phuongThuc == "http" || phuongThuc == "https"))
             b.Append("Nguyên nhân: đây là chứng chỉ wildcard mà đơn đang đặt xác thực bằng tệp HTTP — ")
              .Append("nhà cung cấp không cấp giá trị cho cách này nên đơn đứng im.\n");
-        else if (mPhai == "email")
+        else if (phuongThuc == "email")
             b.Append("Đơn dùng xác thực bằng thư, không có tệp/bản ghi để đặt. Kiểm tra hộp thư ")
              .Append(string.IsNullOrWhiteSpace(d.ApproverEmail) ? "quản trị tên miền" : d.ApproverEmail).Append(".\n");
         else if (d.Status is "active" or "issued")
@@ -1055,11 +1054,11 @@ public sealed class AgentEngine : IDisposable
     /// </summary>
     private static string HuongDanThieuDcv(OrderDetail d)
     {
-        var chinh = DcvCalculator.IsWildcard(d.AllDomains.ToList());
-        var mPhai = d.DcvMethod;
-        if (chinh && (mPhai == "http" || mPhai == "https"))
+        var laWildcard = DcvCalculator.IsWildcard(d.AllDomains.ToList());
+        var phuongThuc = d.DcvMethod;
+        if (laWildcard && (phuongThuc == "http" || phuongThuc == "https"))
             return "Cách xử lý: gửi cấp lại bằng CNAME — trong app bấm “Cấp lại” rồi chọn CNAME, hoặc nhắn bot: /caplai " + d.Domain + " dns";
-        if (mPhai == "email")
+        if (phuongThuc == "email")
             return "Cách xử lý: mở thư xác thực và bấm liên kết chấp thuận, hoặc nhắn bot /guilaiemail để gửi lại thư, hoặc đổi sang CNAME bằng /caplai " + d.Domain + " dns";
         return "Cách xử lý: nhắn bot /kiemtralai " + d.Domain + " để giục nhà cung cấp, hoặc /caplai " + d.Domain + " dns để cấp lại bằng CNAME.";
     }
@@ -1075,12 +1074,12 @@ public sealed class AgentEngine : IDisposable
         int giaiHan = Math.Max(1, _cfg.Current.Dcv.MinRecheckMinutes);
         if (stt.LastRecheckAt.HasValue)
         {
-            var conLai = DateTime.Now - stt.LastRecheckAt.Value;
-            if (conLai < TimeSpan.FromMinutes(giaiHan))
+            var daQua = DateTime.Now - stt.LastRecheckAt.Value;
+            if (daQua < TimeSpan.FromMinutes(giaiHan))
             {
-                var giay = (int)Math.Ceiling((TimeSpan.FromMinutes(giaiHan) - conLai).TotalMinutes);
+                var phut = (int)Math.Ceiling((TimeSpan.FromMinutes(giaiHan) - daQua).TotalMinutes);
                 lines.Add($"Vừa giục nhà cung cấp lúc {stt.LastRecheckAt:HH:mm}; " +
-                          $"chờ thêm {giay} phút nữa rồi thử lại (giới hạn {giaiHan} phút/lần).");
+                          $"chờ thêm {phut} phút nữa rồi thử lại (giới hạn {giaiHan} phút/lần).");
                 return lines;
             }
         }
@@ -1178,9 +1177,8 @@ public sealed class AgentEngine : IDisposable
         {
             var d = await _api.GetOrderDetailsAsync(orderId, ct);
             var lines = await RecheckAllAsync(orderId, d.AllDomains.ToList(), ct);
-            var chi = string.Join("\n", lines);
             Say($"[{orderId}] Đã báo nhà cung cấp kiểm tra lại {d.AllDomains.Count()} tên miền.");
-            return new DcvActionResult(true, chi);
+            return new DcvActionResult(true, string.Join("\n", lines));
         }
         catch (Exception ex)
         {
@@ -1232,9 +1230,7 @@ public sealed class AgentEngine : IDisposable
                 }
                 if (challenges.Count == 0)
                 {
-                    string msg = GiaiThichThieuDcv(d, st);
-                    var hd = HuongDanThieuDcv(d);
-                    return new DcvActionResult(false, msg, hd);
+                    return new DcvActionResult(false, GiaiThichThieuDcv(d, st), HuongDanThieuDcv(d));
                 }
             }
 
@@ -1246,24 +1242,24 @@ public sealed class AgentEngine : IDisposable
 
             // Phương thức đơn đang dùng — chỉ thử theo kiểu đó.
             var d2 = await _api.GetOrderDetailsAsync(orderId, ct);
-            var mPhai = !string.IsNullOrWhiteSpace(d2.DcvMethod) ? d2.DcvMethod : st.DcvMethod;
-            var chinhLa = DcvCalculator.IsWildcard(d2.AllDomains.ToList());   // ký tự đại diện → bắt buộc DNS
+            var phuongThuc = !string.IsNullOrWhiteSpace(d2.DcvMethod) ? d2.DcvMethod : st.DcvMethod;
+            var laWildcard = DcvCalculator.IsWildcard(d2.AllDomains.ToList());   // ký tự đại diện → bắt buộc DNS
 
             // Gom giá trị theo tên miền và chọn đúng loại giá trị cho phương thức.
             foreach (var g in challenges.GroupBy(c => string.IsNullOrWhiteSpace(c.Domain) ? "?" : c.Domain!.ToLowerInvariant()))
             {
                 var domain = g.Key;
-                var duocDungDns = mPhai.Equals("dns", StringComparison.OrdinalIgnoreCase)
-                    || chinhLa || domain.StartsWith("*.");
-                var ch = !duocDungDns ? (g.FirstOrDefault(c => c.HasHttp) ?? g.First())
+                var phaiDungDns = phuongThuc.Equals("dns", StringComparison.OrdinalIgnoreCase)
+                    || laWildcard || domain.StartsWith("*.");
+                var ch = !phaiDungDns ? (g.FirstOrDefault(c => c.HasHttp) ?? g.First())
                                 : (g.FirstOrDefault(c => c.HasDns) ?? g.First());
-                if (duocDungDns && !ch.HasDns)
+                if (phaiDungDns && !ch.HasDns)
                 {
                     okAll = false;
                     lines.Add($"{domain}: là tên miền wildcard nhưng nhà cung cấp chưa trả giá trị CNAME — gửi cấp lại với phương thức CNAME rồi thử lại.");
                     continue;
                 }
-                if (ch.HasDns && (duocDungDns || !ch.HasHttp))
+                if (ch.HasDns && (phaiDungDns || !ch.HasHttp))
                 {
                     if (_cfg.Current.Dcv.CloudflareEnabled && !string.IsNullOrWhiteSpace(_cfg.CloudflareToken))
                     {
@@ -1295,9 +1291,9 @@ public sealed class AgentEngine : IDisposable
                     lines.Add($"{domain}: {placeRes.Message}");
                     if (placeRes.Success)
                     {
-                        var vv = await _httpDcv.SelfTestAsync(domain, ch, ct);
-                        lines.Add($"{domain}: {vv.Message}");
-                        if (vv.Success) placed.Add(domain);
+                        var tuKiem = await _httpDcv.SelfTestAsync(domain, ch, ct);
+                        lines.Add($"{domain}: {tuKiem.Message}");
+                        if (tuKiem.Success) placed.Add(domain);
                         else { okAll = false; ThemHuongDan(manual, daHuongDan, ManualHttpText(ch, domain), ch); }
                     }
                     else { okAll = false; ThemHuongDan(manual, daHuongDan, ManualHttpText(ch, domain), ch); }
@@ -1460,18 +1456,18 @@ public sealed class AgentEngine : IDisposable
     }
 
     /// <summary>
-    /// Kỳ hạn đơn sắp hết: chỉ báo (NotifyOnly), hoặc tự gia hạn + thanh toán bằng số dư khi giá
+    /// Kỳ hạn đơn sắp hết: chỉ báo (RenewMode.Notify), hoặc tự gia hạn + thanh toán bằng số dư khi giá
     /// nằm trong hạn mức từng đơn và hạn mức tháng; mỗi kỳ hạn chỉ xử lý một lần.
     /// </summary>
     private async Task HandleOrderExpiryAsync(AgentItem item, OrderDetail d, OrderState st, CancellationToken ct)
     {
-        var ràng = _cfg.Current.Renew;
+        var gioiHan = _cfg.Current.Renew;
         if (!d.OrderValidTill.HasValue) return;
         var cach = (int)Math.Floor((d.OrderValidTill.Value.Date - DateTime.Today).TotalDays);
-        if (cach > ràng.DaysBefore || cach < -30) return;
+        if (cach > gioiHan.DaysBefore || cach < -30) return;
         var tag = d.OrderValidTill.Value.ToString("yyyy-MM-dd");
 
-        if (ràng.Mode == RenewMode.Notify)
+        if (gioiHan.Mode == RenewMode.Notify)
         {
             if (st.RenewNotifiedFor == tag) return;
             await _telegram.NotifyAsync(
@@ -1484,7 +1480,7 @@ public sealed class AgentEngine : IDisposable
             return;
         }
 
-        // AutoPurchase — kiểm tra hạn mức trước mỗi lần trừ tiền
+        // RenewMode.Auto — kiểm tra hạn mức trước mỗi lần trừ tiền
         if (st.RenewNotifiedFor == tag) return;
         var month = DateTime.Today.ToString("yyyy-MM");
         if (_state.Current.RenewMonth != month) { _state.Current.RenewMonth = month; _state.Current.RenewSpentThisMonth = 0; }
@@ -1497,8 +1493,8 @@ public sealed class AgentEngine : IDisposable
             }
             catch (Exception ex) { AppLog.Debug($"[{d.OrderId}] không lấy được giá: {ex.Message}", "engine"); }
         }
-        bool quaHan = ràng.MaxAmountVnd <= 0 || price > ràng.MaxAmountVnd
-            || (ràng.MaxMonthlyVnd > 0 && _state.Current.RenewSpentThisMonth + price > ràng.MaxMonthlyVnd);
+        bool quaHan = gioiHan.MaxAmountVnd <= 0 || price > gioiHan.MaxAmountVnd
+            || (gioiHan.MaxMonthlyVnd > 0 && _state.Current.RenewSpentThisMonth + price > gioiHan.MaxMonthlyVnd);
         if (price <= 0 || quaHan)
         {
             if (st.RenewNotifiedFor == tag) return;
@@ -1510,25 +1506,25 @@ public sealed class AgentEngine : IDisposable
             return;
         }
 
-        OrderDetail? neu = null;
+        OrderDetail? donMoi = null;
         try
         {
             var years = Math.Max(1, d.PeriodMonths / 12);
-            neu = await _api.RenewOrderAsync(d.OrderId, years,
+            donMoi = await _api.RenewOrderAsync(d.OrderId, years,
                 st.DcvMethod == "dns" ? "dns" : "http", ct);
-            await _api.PayOrderAsync(neu.OrderId, ct);
+            await _api.PayOrderAsync(donMoi.OrderId, ct);
             _state.Current.RenewSpentThisMonth += price;
             st.RenewNotifiedFor = tag;
             _state.Save();
             await _telegram.NotifyAsync("Đã tạo đơn gia hạn " + d.Domain,
-                $"Đơn cũ {d.OrderId} → đơn mới {neu.OrderId}, đã thanh toán bằng số dư.", true, ct);
-            await ValidateCoreAsync(neu.OrderId, ct);
+                $"Đơn cũ {d.OrderId} → đơn mới {donMoi.OrderId}, đã thanh toán bằng số dư.", true, ct);
+            await ValidateCoreAsync(donMoi.OrderId, ct);
         }
         catch (Exception ex)
         {
             // Đơn gia hạn đã tạo (vd. trả tiền lỗi): không tạo thêm đơn ở lần chạy sau.
-            if (neu != null) { st.RenewNotifiedFor = tag; _state.Save(); }
-            await _telegram.NotifyAsync("Gia hạn tự động thất bại: " + d.Domain, (neu != null ? $"Đã tạo đơn gia hạn {neu.OrderId} nhưng chưa thanh toán được: " : "") + ex.Message, false, ct);
+            if (donMoi != null) { st.RenewNotifiedFor = tag; _state.Save(); }
+            await _telegram.NotifyAsync("Gia hạn tự động thất bại: " + d.Domain, (donMoi != null ? $"Đã tạo đơn gia hạn {donMoi.OrderId} nhưng chưa thanh toán được: " : "") + ex.Message, false, ct);
             AppLog.Error($"[{d.OrderId}] Gia hạn tự động thất bại", ex, "engine");
         }
     }
@@ -1649,7 +1645,7 @@ public sealed class AgentEngine : IDisposable
         }
     }
 
-    public Task<List<CyreLor.Core.Api.ProductOffer>> GetProductsAsync(CancellationToken ct = default)
+    public Task<List<ProductOffer>> GetProductsAsync(CancellationToken ct = default)
         => _api.GetProductsAsync(ct);
 
     /// <summary>
