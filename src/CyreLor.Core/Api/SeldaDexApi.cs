@@ -815,7 +815,7 @@ public sealed class SeldaDexApi : IDisposable
     }
 
     /// <summary>Tính giá cho một đơn trước khi đặt: trả về (số đồng, chuỗi hiển thị có "đ"). Gọi khi người dùng đổi cấu hình.</summary>
-    public async Task<(long đồng, string hiển)> GetPriceAsync(int product, int periodYears, int san = 0, int subsan = 0,
+    public async Task<(long dong, string hienThi)> GetPriceAsync(int product, int periodYears, int san = 0, int subsan = 0,
                                                               int quantity = 1, CancellationToken ct = default)
     {
         var args = new Dictionary<string, string>

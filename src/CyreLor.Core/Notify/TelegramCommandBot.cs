@@ -317,7 +317,7 @@ public sealed class TelegramCommandBot
                    + (what == "cấp lại" ? " [dns|http|email]\nWildcard chỉ xác thực được bằng <b>dns</b> (CNAME) hoặc email." : "")
                    + "\n\nGõ /danhsach để xem các đơn đang có.";
         var item = await FindAsync(arg, ct);
-        if (item == null) return $"Không tìm thấy đơn nào khớp “" + Esc(arg) + "”. Gõ /danhsach để xem danh sách.";
+        if (item == null) return "Không tìm thấy đơn nào khớp “" + Esc(arg) + "”. Gõ /danhsach để xem danh sách.";
         if (what == "cấp lại" && (method == "http" || method == "https") && item.Domain.StartsWith("*."))
             return $"⚠\uFE0F {Esc(item.Domain)} là chứng chỉ wildcard — CA không nhận xác thực bằng tệp HTTP. Dùng <code>/caplai {Esc(item.Domain)} dns</code> hoặc email.";
 
