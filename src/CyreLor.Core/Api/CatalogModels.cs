@@ -1,6 +1,6 @@
 namespace CyreLor.Core.Api;
 
-/// <summary>Một giá theo số năm của một sản phẩm (lấy từ API pricing/products).</summary>
+/// <summary>Một giá theo số năm của một sản phẩm (lấy từ getProducts).</summary>
 public sealed class PeriodPrice
 {
     public int Period { get; init; }          // số năm (1, 2, 3...)

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace CyreLor.Core.Api;
 
-/// <summary>Tóm tắt đơn hàng từ account/order/list.</summary>
+/// <summary>Tóm tắt đơn hàng từ getOrders.</summary>
 public sealed class OrderSummary
 {
     public int Order { get; init; }
@@ -117,13 +117,13 @@ public sealed class CertVersion
     public DateTime? ValidFrom { get; init; }
     public DateTime? ValidTill { get; init; }
     public int DaysLeft { get; init; }
-    /// <summary>Gốc chuỗi đã parse trong certificate/list — khớp bản gia hạn qua caorder_id.</summary>
+    /// <summary>Gốc chuỗi đã parse trong certificate/list — khớp bản gia hạn qua ca_order_id.</summary>
     public string Crt { get; init; } = "";
     public string Ca { get; init; } = "";
     public string Status { get; init; } = "";
     public string CaOrderId { get; init; } = "";
     public bool Expired { get; init; }
-    /// <summary>Bản chứng chỉ mà launcher đã nạp vào IIS.</summary>
+    /// <summary>Bản chứng chỉ đang dùng của đơn.</summary>
     public bool Current { get; init; }
 
     public string StatusText => !Issued ? "Đang cấp…" : Expired ? "Đã hết hạn" : Current ? "Đang dùng" : Status switch
@@ -157,7 +157,7 @@ public sealed class OrderDetail
     public List<DcvChallenge> Dcv { get; init; } = new();
     public bool ReissuePending { get; init; }
     public DateTime? ReissueSince { get; init; }
-    /// <summary>Thời điểm sẽ một mùa gia hạn đến nơi (từ ngữ cảnh PM) — để hẹn giờ.</summary>
+    /// <summary>Các ngày cấp lại do nhà cung cấp ấn định (next_reissue_dates) — để hẹn giờ.</summary>
     public List<DateTime> NextReissueDates { get; init; } = new();
     public string Csr { get; init; } = "";
     public string Key { get; init; } = "";

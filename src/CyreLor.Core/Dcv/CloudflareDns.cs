@@ -51,8 +51,8 @@ public sealed class CloudflareDns
         var labels = name.Trim().TrimEnd('.').Split('.');
         for (int i = 0; i < labels.Length - 1; i++)
         {
-            var ung = string.Join(".", labels.Skip(i));
-            var r = await GoiAsync(HttpMethod.Get, "/zones?name=" + Uri.EscapeDataString(ung), null, ct);
+            var ungVien = string.Join(".", labels.Skip(i));
+            var r = await GoiAsync(HttpMethod.Get, "/zones?name=" + Uri.EscapeDataString(ungVien), null, ct);
             foreach (var z in r.EnumerateArray()) return (SeldaDexApi.Str(z, "id"), SeldaDexApi.Str(z, "name"));
         }
         return null;
