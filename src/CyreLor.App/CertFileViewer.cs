@@ -66,8 +66,8 @@ public sealed class CertFileViewer : Form
         var crt = !string.IsNullOrWhiteSpace(_v.Crt) ? _v.Crt : "";
         if (!string.IsNullOrWhiteSpace(_v.Key))
         {
-            var khopVoi_Crt = crt.Length > 0 ? CsrFactory.KhopKhoa(crt, _v.Key) : KhopCsr(_v.Csr, _v.Key);
-            if (khopVoi_Crt)
+            var khopVoiCrt = crt.Length > 0 ? CsrFactory.KhopKhoa(crt, _v.Key) : KhopCsr(_v.Csr, _v.Key);
+            if (khopVoiCrt)
             {
                 _khoa = _v.Key;
                 _nguonKhoa = "khóa SeldaDex lưu";

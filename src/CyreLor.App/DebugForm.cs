@@ -125,10 +125,10 @@ public sealed class DebugForm : Form
         };
         _nhap.KeyDown += async (_, e) => { if (e.KeyCode == Keys.Enter && e.Control) { e.SuppressKeyPress = true; await GuiAsync(); } };
         _gui = Ui.MakeButton("Gửi", (_, _) => GuiAsync(), primary: true);
-        var baseGui = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
-        baseGui.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        baseGui.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        baseGui.Controls.Add(_nhap, 0, 0); baseGui.Controls.Add(_gui, 1, 0);
+        var khungGui = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2 };
+        khungGui.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        khungGui.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        khungGui.Controls.Add(_nhap, 0, 0); khungGui.Controls.Add(_gui, 1, 0);
 
         var grpChat = new GroupBox { Text = "Trao đổi với hỗ trợ SeldaDex", Dock = DockStyle.Fill, Padding = new Padding(6) };
         grpChat.Controls.Add(_chat);
@@ -154,7 +154,7 @@ public sealed class DebugForm : Form
         phai.RowStyles.Add(new RowStyle(SizeType.Percent, 38));
         phai.RowStyles.Add(new RowStyle(SizeType.AutoSize));
         phai.Controls.Add(grpChat, 0, 0);
-        phai.Controls.Add(baseGui, 0, 1);
+        phai.Controls.Add(khungGui, 0, 1);
         phai.Controls.Add(grpXuat, 0, 2);
         phai.Controls.Add(nutDeXuat, 0, 3);
 
@@ -252,7 +252,7 @@ public sealed class DebugForm : Form
             if (kq.TryGetProperty("ai", out var ai) && ai.ValueKind == JsonValueKind.Object)
                 Them("Trợ lý", Chuoi(ai, "text"));
             if (kq.TryGetProperty("note", out var note)) Them("Hệ thống", note.GetString() ?? "");
-            if (kq.TryGetProperty("warning", out var im)) Them("Hệ thống", im.GetString() ?? "");
+            if (kq.TryGetProperty("warning", out var canhBao)) Them("Hệ thống", canhBao.GetString() ?? "");
             if (kq.TryGetProperty("actions", out var acts) && acts.ValueKind == JsonValueKind.Array)
                 foreach (var x in acts.EnumerateArray()) ThemDeXuat(x);
             if (kq.TryGetProperty("session", out var ses)) DocPhien(ses);
@@ -308,7 +308,7 @@ public sealed class DebugForm : Form
         {
             if (q.TryGetProperty("ok", out var o) && o.ValueKind == JsonValueKind.True)
                 trangThai = "Đang được hỗ trợ.";
-            else if (q.TryGetProperty("your_turn", out var lt) && lt.ValueKind == JsonValueKind.True)
+            else if (q.TryGetProperty("your_turn", out var denLuot) && denLuot.ValueKind == JsonValueKind.True)
                 trangThai = "Đã đến lượt bạn — gửi câu hỏi để bắt đầu.";
             else if (q.TryGetProperty("position", out var vt) && vt.ValueKind == JsonValueKind.Number)
                 trangThai = $"Đang chờ: vị trí {vt.GetInt32()}, khoảng {(q.TryGetProperty("eta_minutes", out var ph) ? ph.GetInt32() : 0)} phút. Chờ không tính lượt.";
@@ -365,7 +365,7 @@ public sealed class DebugForm : Form
         if (DeXuatChon() is not { } a) return;
         var dong = _deXuat.SelectedItems[0];
         string ma = Chuoi(a, "code");
-        long.TryParse(a.TryGetProperty("id", out var idEl) ? idEl.ToString() : "0", out var lanhId);
+        long.TryParse(a.TryGetProperty("id", out var idEl) ? idEl.ToString() : "0", out var lenhId);
 
         // Chỉ chạy sẵn những thao tác KHÔNG đổi cấu hình máy.
         bool chiDoc = a.TryGetProperty("read_only", out var roEl) && roEl.ValueKind == JsonValueKind.True;
@@ -414,7 +414,7 @@ public sealed class DebugForm : Form
 
         Them("Agent", ma + ": " + ketQua);
         dong.SubItems[2].Text = thanh ? "xong" : "lỗi";
-        try { if (lanhId > 0) await _phien.BaoKetQuaAsync(lanhId, thanh, ketQua, false); }
+        try { if (lenhId > 0) await _phien.BaoKetQuaAsync(lenhId, thanh, ketQua, false); }
         catch (Exception e) { Them("Hệ thống", "Không báo được kết quả: " + e.Message); }
         CapNhatNut();
     }

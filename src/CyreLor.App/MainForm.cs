@@ -24,7 +24,7 @@ public sealed class MainForm : Form
     private readonly CheckBox _onlyLocal = new();
     private readonly ComboBox _customer = new();
     private readonly ComboBox _status = new();
-    private readonly Dictionary<int, string> _tenKhach = new(); // id -> tên, tối đa 1 lần gọi /customers
+    private readonly Dictionary<int, string> _tenKhach = new(); // id -> tên, tối đa 1 lần gọi getCustomers
     private readonly ListBox _log = new();
     private readonly ToolStripStatusLabel _statusAccount = new();
     private readonly ToolStripStatusLabel _statusService = new();
@@ -133,12 +133,12 @@ public sealed class MainForm : Form
             _hoanLoc.Stop();
             BindGrid();
             // Còn đơn chưa tải về máy: hỏi thêm máy chủ bằng ô tìm của API (chi tiết ở AgentEngine.TimTrenMayChuAsync).
-            string can = _search.Text.Trim();
-            if (can.Length >= 2 && _engine.ConDonChuaTai)
+            string tuKhoa = _search.Text.Trim();
+            if (tuKhoa.Length >= 2 && _engine.ConDonChuaTai)
             {
                 try
                 {
-                    if (await _engine.TimTrenMayChuAsync(can) > 0)
+                    if (await _engine.TimTrenMayChuAsync(tuKhoa) > 0)
                     {
                         BindGrid(); // vẽ lại ngay, đơn vừa kéo về xuất hiện khỏi phải gõ lại
                     }
@@ -258,8 +258,8 @@ public sealed class MainForm : Form
         AddColumn("Cài ở", nameof(Row.InstalledOn), 12);
         AddColumn("Ghi chú", nameof(Row.Note), 18);
 
-        var huCha = new Panel { Dock = DockStyle.Fill };
-        huCha.Controls.Add(_grid);
+        var khungLuoi = new Panel { Dock = DockStyle.Fill };
+        khungLuoi.Controls.Add(_grid);
 
         var legend = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, WrapContents = true, Padding = new Padding(6, 2, 6, 2) };
         legend.Controls.Add(Ui.MakeLabel("Màu trạng thái:", false, true));
@@ -272,8 +272,8 @@ public sealed class MainForm : Form
             legend.Controls.Add(sample);
         }
         legend.Controls.Add(Ui.MakeLabel("Đơn cần xử lý (chờ xác thực, chứng chỉ cũ, sắp hết hạn) được tô đè lên màu trạng thái.", false, true));
-        huCha.Controls.Add(legend);
-        top.Controls.Add(huCha, 0, 2);
+        khungLuoi.Controls.Add(legend);
+        top.Controls.Add(khungLuoi, 0, 2);
 
         var main = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2 };
         main.RowStyles.Add(new RowStyle(SizeType.Percent, 100));

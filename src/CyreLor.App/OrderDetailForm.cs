@@ -52,18 +52,18 @@ public sealed class OrderDetailForm : Form
         _tieude.Font = new Font(Font.FontFamily, Font.SizeInPoints * 1.25f, FontStyle.Bold);
         _tieude.Margin = new Padding(0);
         _phude.Margin = new Padding(0, 0, 0, 2);
-        _huy.AutoSize = true;
-        _huy.Dock = DockStyle.Top;
-        _huy.Margin = new Padding(0, 2, 0, 2);
-        _huy.Visible = false;
+        _dongBao.AutoSize = true;
+        _dongBao.Dock = DockStyle.Top;
+        _dongBao.Margin = new Padding(0, 2, 0, 2);
+        _dongBao.Visible = false;
         _flow.Height = Ui.Em(this, 5.4f);
         _flow.Dock = DockStyle.Top;
         _flow.Margin = new Padding(0);
         dau.Controls.Add(_tieude, 0, 0);
         dau.Controls.Add(_phude, 0, 1);
-        dau.Controls.Add(_huy, 0, 2);
+        dau.Controls.Add(_dongBao, 0, 2);
         dau.Controls.Add(_flow, 0, 3);
-        Resize += (_, _) => _huy.MaximumSize = new(Math.Max(Ui.Em(this, 20), ClientSize.Width - Ui.Em(this, 3)), 0);
+        Resize += (_, _) => _dongBao.MaximumSize = new(Math.Max(Ui.Em(this, 20), ClientSize.Width - Ui.Em(this, 3)), 0);
 
         // ---------- Thân: mỗi việc một tab ----------
         var tabs = new TabControl { Dock = DockStyle.Fill };
@@ -131,7 +131,7 @@ public sealed class OrderDetailForm : Form
     }
 
     private readonly Label _tieude = Ui.MakeLabel("", bold: true), _phude = Ui.MakeLabel("", italic: true);
-    private readonly Label _huy = new() { AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new(8, 4, 8, 4) };
+    private readonly Label _dongBao = new() { AutoSize = false, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new(8, 4, 8, 4) };
     private readonly FlowStrip _flow = new();
     private readonly BangTrinhBay _tongquan = new(150);
     private readonly BangTrinhBay _chungchi = new(150);
@@ -423,7 +423,7 @@ public sealed class OrderDetailForm : Form
             {
                 _nhatKyTho = await _engine.Api.GetOrderLogsAsync(_item.OrderId, 50);
                 _nhatky.Items.Clear();
-                foreach (var d2 in _nhatKyTho) _nhatky.Items.Add(d2);
+                foreach (var dong in _nhatKyTho) _nhatky.Items.Add(dong);
             }
             catch (Exception ex)
             {
@@ -514,10 +514,10 @@ public sealed class OrderDetailForm : Form
     private async Task VeXacThucAsync(OrderDetail d)
     {
         var b = _xacthuc;
-        List<DcvChallenge> ketLocal;
+        List<DcvChallenge> dsXacThuc;
         try
         {
-            ketLocal = await _engine.Api.GetDomainAlternativeAsync(_item.OrderId, false);
+            dsXacThuc = await _engine.Api.GetDomainAlternativeAsync(_item.OrderId, false);
         }
         catch (Exception ex)
         {
@@ -560,7 +560,7 @@ public sealed class OrderDetailForm : Form
             b.KetThuc();
             return;
         }
-        if (ketLocal.Count == 0)
+        if (dsXacThuc.Count == 0)
         {
             b.Dong("", "Đơn hiện không có giá trị xác thực (đã cấp xong, hoặc đang xác thực bằng thư điện tử).");
             b.KetThuc();
@@ -568,7 +568,7 @@ public sealed class OrderDetailForm : Form
         }
         // Mỗi bản ghi/tệp chỉ hiện một lần.
         var daThay = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var c in ketLocal)
+        foreach (var c in dsXacThuc)
         {
             var khoa = c.HasDns ? "d" + c.DnsName + c.DnsValue : "h" + c.FileName + c.FileContent;
             if (!daThay.Add(khoa)) continue;
@@ -1017,9 +1017,9 @@ public sealed class OrderDetailForm : Form
             bao = "Mọi thứ đang bình thường. App tự theo dõi và cấp lại trước khi hết hạn.";
             mau = Ui.MauTrangthai("active");
         }
-        _huy.Text = bao;
-        _huy.BackColor = mau;
-        _huy.Visible = true;
+        _dongBao.Text = bao;
+        _dongBao.BackColor = mau;
+        _dongBao.Visible = true;
     }
 
     // ---------------------------------------------------------------- tiện ích

@@ -409,7 +409,7 @@ public sealed class PurchaseForm : Form
         var years = product.Periods[index].Period;
 
         if (!Ui.Confirm($"Mua {product.Name} cho {_domain.Text.Trim()} ({years} năm) — {_price.Text}?"
-            + (_pay.Checked ? $"\n\nTiền sẽ trừ vào số dư tài khoản." : $"\n\nĐơn sẽ chờ thanh toán.")))
+            + (_pay.Checked ? "\n\nTiền sẽ trừ vào số dư tài khoản." : "\n\nĐơn sẽ chờ thanh toán.")))
             return;
 
         var request = new PurchaseRequest

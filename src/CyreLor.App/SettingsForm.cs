@@ -493,7 +493,7 @@ public sealed class SettingsForm : Form
             finally { Cursor = Cursors.Default; }
         });
 
-        var list2 = Ui.MakeButton("Chứng chỉ Exchange hiện tại", (_, _) =>
+        var current = Ui.MakeButton("Chứng chỉ Exchange hiện tại", (_, _) =>
         {
             Cursor = Cursors.WaitCursor;
             try
@@ -513,7 +513,7 @@ public sealed class SettingsForm : Form
             Ui.MakeLabel("Thay chứng chỉ SMTP là thao tác dễ gãy luồng thư (KB 2989382, TlsCertificateName của Receive Connector)."
                          + " Mặc định app chỉ bật IIS; chỉ chọn SMTP khi bạn thực sự cần.", gray: true),
             _exRestartIis,
-            Line(names, list2),
+            Line(names, current),
             Ui.MakeLabel("App luôn lưu hiện trạng chứng chỉ Exchange trước khi đổi (thư mục backup) để có đường lùi.", gray: true));
     }
 
@@ -643,7 +643,7 @@ public sealed class SettingsForm : Form
     {
         try
         {
-            using var sc = new ServiceController("CyreLor");
+            using var sc = new ServiceController(AppPaths.ServiceName);
             return sc.Status switch
             {
                 ServiceControllerStatus.Running => "đang chạy",

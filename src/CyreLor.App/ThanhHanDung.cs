@@ -81,11 +81,11 @@ public sealed class ThanhHanDung : Panel
             using (var bm = new SolidBrush(dangDung ? Color.FromArgb(56, 142, 60) : Color.FromArgb(158, 190, 158)))
                 g.FillRectangle(bm, x, y + (dangDung ? 0 : cao * 0.25f), Math.Max(2, xDen - x), dangDung ? cao : cao * 0.5f);
 
-            using var viel = new Pen(Color.FromArgb(70, 70, 70), 1);
-            g.DrawLine(viel, x, y - em * 0.35f, x, y + cao + em * 0.2f);
-            using var id = new SolidBrush(SystemColors.ControlText);
+            using var vach = new Pen(Color.FromArgb(70, 70, 70), 1);
+            g.DrawLine(vach, x, y - em * 0.35f, x, y + cao + em * 0.2f);
+            using var chuSo = new SolidBrush(SystemColors.ControlText);
             using var sf = new StringFormat { Alignment = StringAlignment.Center };
-            g.DrawString((i + 1).ToString(), Font, id, x, y - em * 1.35f, sf);
+            g.DrawString((i + 1).ToString(), Font, chuSo, x, y - em * 1.35f, sf);
         }
 
         // Lần dự kiến: vạch xám chấm chấm trên trục, không tô màu.
