@@ -35,14 +35,14 @@ public sealed class FlowStrip : Panel
         var g = e.Graphics;
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         g.Clear(BackColor);
-        float o = (float)Width / _buoc.Count;
-        int chao = Font.Height;
-        float tam = Height / 2f - chao * 0.25f;
-        float ban = chao * 0.55f;
+        float rongO = (float)Width / _buoc.Count;
+        int caoChu = Font.Height;
+        float tam = Height / 2f - caoChu * 0.25f;
+        float banKinh = caoChu * 0.55f;
         for (int i = 0; i < _buoc.Count; i++)
         {
             var b = _buoc[i];
-            float tamO = o * i + o / 2f;
+            float tamO = rongO * i + rongO / 2f;
             Color mau = b.TinhTrang switch
             {
                 2 => Color.FromArgb(56, 142, 60),
@@ -53,22 +53,22 @@ public sealed class FlowStrip : Panel
             // Nối hai bước.
             if (i < _buoc.Count - 1)
             {
-                using var bit = new Pen(b.TinhTrang == 2
+                using var butNoi = new Pen(b.TinhTrang == 2
                     ? Color.FromArgb(56, 142, 60)
-                    : Color.FromArgb(205, 205, 205), Math.Max(2f, chao * 0.12f));
-                g.DrawLine(bit, tamO + ban, tam, tamO + o - ban, tam);
+                    : Color.FromArgb(205, 205, 205), Math.Max(2f, caoChu * 0.12f));
+                g.DrawLine(butNoi, tamO + banKinh, tam, tamO + rongO - banKinh, tam);
             }
             // Chấm bước.
-            using var tay = new SolidBrush(mau);
-            g.FillEllipse(tay, tamO - ban, tam - ban, ban * 2, ban * 2);
+            using var toCham = new SolidBrush(mau);
+            g.FillEllipse(toCham, tamO - banKinh, tam - banKinh, banKinh * 2, banKinh * 2);
             if (b.TinhTrang == 2)
             {
-                using var bt = new Pen(Color.White, Math.Max(1.6f, chao * 0.1f));
+                using var bt = new Pen(Color.White, Math.Max(1.6f, caoChu * 0.1f));
                 g.DrawLines(bt, new[]
                 {
-                    new PointF(tamO - ban * 0.45f, tam),
-                    new PointF(tamO - ban * 0.10f, tam + ban * 0.4f),
-                    new PointF(tamO + ban * 0.5f, tam - ban * 0.45f),
+                    new PointF(tamO - banKinh * 0.45f, tam),
+                    new PointF(tamO - banKinh * 0.10f, tam + banKinh * 0.4f),
+                    new PointF(tamO + banKinh * 0.5f, tam - banKinh * 0.45f),
                 });
             }
             // Tên bước + ghi chú.
@@ -83,12 +83,12 @@ public sealed class FlowStrip : Panel
             var fontChu = b.TinhTrang is 1 or 3
                 ? new Font(Font, FontStyle.Bold) : Font;
             g.DrawString(b.Ten, fontChu, chu,
-                new RectangleF(o * i, tam + ban + 2, o, chao + 2), dinh);
+                new RectangleF(rongO * i, tam + banKinh + 2, rongO, caoChu + 2), dinh);
             if (!string.IsNullOrWhiteSpace(b.GhiChu))
             {
                 using var xam = new SolidBrush(SystemColors.GrayText);
                 g.DrawString(b.GhiChu, Font, xam,
-                    new RectangleF(o * i, tam + ban + chao + 3, o, chao + 2), dinh);
+                    new RectangleF(rongO * i, tam + banKinh + caoChu + 3, rongO, caoChu + 2), dinh);
             }
             if (b.TinhTrang is 1 or 3) fontChu.Dispose();
         }

@@ -205,9 +205,9 @@ public sealed class SettingsForm : Form
     private static void VuaChu(ComboBox o, int toiThieu = 0)
     {
         int need = toiThieu;
-        foreach (object? mucDo in o.Items)
+        foreach (object? muc in o.Items)
         {
-            int w = TextRenderer.MeasureText(mucDo?.ToString() ?? "", o.Font).Width;
+            int w = TextRenderer.MeasureText(muc?.ToString() ?? "", o.Font).Width;
             if (w > need) need = w;
         }
         need += SystemInformation.VerticalScrollBarWidth + 28;
@@ -319,8 +319,8 @@ public sealed class SettingsForm : Form
                 else
                 {
                     _pinOrder.Text = "";
-                    var mo = string.Join(", ", orders.Take(6).Select(o => o.OrderId + " (" + o.Domain + ")"));
-                    _pinInfo.Text = $"Nhận ra {orders.Count} đơn: {mo}{(orders.Count > 6 ? "…" : "")}. Máy này chỉ quản lý bấy nhiêu đơn.";
+                    var dsDon = string.Join(", ", orders.Take(6).Select(o => o.OrderId + " (" + o.Domain + ")"));
+                    _pinInfo.Text = $"Nhận ra {orders.Count} đơn: {dsDon}{(orders.Count > 6 ? "…" : "")}. Máy này chỉ quản lý bấy nhiêu đơn.";
                 }
                 _pinInfo.ForeColor = Color.SeaGreen;
             }

@@ -152,9 +152,9 @@ public sealed class DongThoiGian : Panel
     private void CapNhatChieuCao(Panel the, int rong)
     {
         if (the.Controls.Count < 2 || the.Controls[0] is not Panel noi) return;
-        int bieuDo = rong - 4 /*dải trạng thái*/;
-        int chuaVach = bieuDo - noi.Padding.Horizontal - 10 /*lề trái mấy dòng chữ*/;
-        if (chuaVach < 100) chuaVach = 100;
+        int rongNoi = rong - 4 /*dải trạng thái*/;
+        int rongChu = rongNoi - noi.Padding.Horizontal - 10 /*lề trái mấy dòng chữ*/;
+        if (rongChu < 100) rongChu = 100;
 
         Label? nhanNgoai = null;
         FlowLayoutPanel? nhom = null;
@@ -163,7 +163,7 @@ public sealed class DongThoiGian : Panel
         {
             if (c is Label l && l.Location.Y == 4)
             {
-                l.MaximumSize = new Size(chuaVach, 0);
+                l.MaximumSize = new Size(rongChu, 0);
                 y = l.Bottom + 2;
             }
         }
@@ -182,10 +182,10 @@ public sealed class DongThoiGian : Panel
         if (nhanNgoai is not null)
         {
             nhanNgoai.Location = new Point(10, y);
-            nhanNgoai.Width = chuaVach;
+            nhanNgoai.Width = rongChu;
             var s = TextRenderer.MeasureText(
                 string.IsNullOrEmpty(nhanNgoai.Text) ? " " : nhanNgoai.Text,
-                nhanNgoai.Font, new Size(chuaVach, int.MaxValue), TextFormatFlags.WordBreak);
+                nhanNgoai.Font, new Size(rongChu, int.MaxValue), TextFormatFlags.WordBreak);
             nhanNgoai.Height = string.IsNullOrEmpty(nhanNgoai.Text) ? 0 : s.Height + 2;
             y = nhanNgoai.Bottom + (string.IsNullOrEmpty(nhanNgoai.Text) ? 0 : 4);
         }
